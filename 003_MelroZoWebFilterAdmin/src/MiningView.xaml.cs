@@ -1,0 +1,22 @@
+namespace MelroZo.WebFilter.Admin;
+
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Threading;
+using MelroZo.WebFilter.Contracts;
+
+public partial class MiningView : System.Windows.Controls.UserControl
+{
+    private void Tab_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button button || button.Tag is not string tag)
+        {
+            return;
+        }
+
+        this.ShowTab(tag);
+    }
+}
