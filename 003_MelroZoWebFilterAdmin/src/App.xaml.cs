@@ -15,5 +15,6 @@ public partial class App : Application
         };
         base.OnStartup(e);
         ThemeService.LoadSaved();
+        new MainWindow().Show();
     }
 }

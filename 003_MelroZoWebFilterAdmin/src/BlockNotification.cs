@@ -9,9 +9,9 @@ public sealed class BlockNotificationItem
     public string ComputerName { get; init; } = "";
     public string Target { get; init; } = "";
     public string Domain { get; init; }
-    public string MatchType { get; init; } = "";
-    public string Reason { get; init; }
-    public DateTime TimeLocal { get; init; }
+    public string MatchType { get; set; } = "";
+    public string Reason { get; set; }
+    public DateTime TimeLocal { get; set; }
     public bool IsHardware { get; init; }
     public bool IsMining { get; init; }
 

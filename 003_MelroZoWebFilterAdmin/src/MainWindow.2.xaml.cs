@@ -71,7 +71,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (!manifest.IsNewerThan(AppVersion.Current))
+        if (!RemoteUpdateManifest.IsNewer(manifest.Version, AppVersion.Current))
         {
             ApplyLocalVersionUi();
             UpdateCheckStatusText.Text = $"Güncel (v{AppVersion.Current}) · sunucu v{manifest.Version}";
@@ -215,7 +215,7 @@ public partial class MainWindow : Window
             ServerApiClient.SaveConnection(url);
             StatusText.Text = "Sunucuya baglandi.";
             SetServerStatusUi(true);
-            RefreshLicenseAsync(openTab: true);
+            RefreshLicenseAsync(silent: false);
             ProbeServerAsync();
             RefreshServerVersionUiAsync();
         }
@@ -481,7 +481,7 @@ public partial class MainWindow : Window
     {
         TryConnect(AdminUrlBox.Text.Trim());
         await SafeRefreshAsync();
-        await RefreshLicenseAsync(openTab: true);
+        await RefreshLicenseAsync(silent: false);
     }
 
     private void Nav_Click(object sender, RoutedEventArgs e)

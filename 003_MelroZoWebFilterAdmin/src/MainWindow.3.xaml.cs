@@ -48,7 +48,7 @@ public partial class MainWindow : Window
                 }
                 ComputerCountText.Text =
                     $"{_computers.Count} kayıt  ·  {online} bağlı  ·  " +
-                    $"Kafe ↓ {FormatBps(kafeDown)} / ↑ {FormatBps(kafeUp)} Mbps";
+                    $"Kafe ↓ {FormatMbps(kafeDown)} / ↑ {FormatMbps(kafeUp)} Mbps";
 
                 if (PanelHardware.Visibility == Visibility.Visible)
                 {
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
 
         using var sw = new StreamWriter(path, false, new System.Text.UTF8Encoding(true));
         if (asCsv)
-            sw.WriteLine(string.Join(",", cols.Select(CsvEsc)));
+            sw.WriteLine(string.Join(",", cols.Select(CsvQuote)));
         else
             sw.WriteLine(string.Join('\t', cols));
 
@@ -352,9 +352,9 @@ public partial class MainWindow : Window
                 l.Protocol ?? ""
             };
             if (asCsv)
-                sw.WriteLine(string.Join(",", row.Select(CsvEsc)));
+                sw.WriteLine(string.Join(",", row.Select(CsvQuote)));
             else
-                sw.WriteLine(string.Join('\t', row.Select(TsvEsc)));
+                sw.WriteLine(string.Join('\t', row.Select(FlattenCell)));
         }
     }
 
@@ -394,10 +394,10 @@ public partial class MainWindow : Window
 
     private void UpdateUsagePeriodButtons()
     {
-        SetUsagePeriodButton(UsageDay0, UsageDay0Text, _usageDays == 0);
-        SetUsagePeriodButton(UsageDay1, UsageDay1Text, _usageDays == 1);
-        SetUsagePeriodButton(UsageDay7, UsageDay7Text, _usageDays == 7);
-        SetUsagePeriodButton(UsageDay30, UsageDay30Text, _usageDays == 30);
+        SetChipState(UsageDay0, UsageDay0Text, _usageDays == 0);
+        SetChipState(UsageDay1, UsageDay1Text, _usageDays == 1);
+        SetChipState(UsageDay7, UsageDay7Text, _usageDays == 7);
+        SetChipState(UsageDay30, UsageDay30Text, _usageDays == 30);
     }
 
     private async Task RefreshLicenseAsync(bool silent)
@@ -449,15 +449,15 @@ public partial class MainWindow : Window
         }
         catch { }
 
-        CertNoText.Text = DashIfEmpty(s.CertificateNo);
-        CertIssueText.Text = FormatCertDate(s.IssueDate ?? s.StartDate);
-        CertCafeText.Text = DashIfEmpty(s.CafeName);
-        CertOwnerText.Text = DashIfEmpty(s.CafeOwner);
-        CertAddressText.Text = DashIfEmpty(s.CafeAddress);
-        CertMailText.Text = DashIfEmpty(s.Email);
-        CertPhoneText.Text = DashIfEmpty(s.Phone);
-        CertStartText.Text = FormatCertDate(s.StartDate);
-        CertEndText.Text = FormatCertDate(s.EndDate);
+        CertNoText.Text = TextOrDash(s.CertificateNo);
+        CertIssueText.Text = DateOrDash(s.IssueDate ?? s.StartDate);
+        CertCafeText.Text = TextOrDash(s.CafeName);
+        CertOwnerText.Text = TextOrDash(s.CafeOwner);
+        CertAddressText.Text = TextOrDash(s.CafeAddress);
+        CertMailText.Text = TextOrDash(s.Email);
+        CertPhoneText.Text = TextOrDash(s.Phone);
+        CertStartText.Text = DateOrDash(s.StartDate);
+        CertEndText.Text = DateOrDash(s.EndDate);
         CertUsageText.Text = string.IsNullOrWhiteSpace(s.UsageText) ? "Limitsiz" : s.UsageText;
     }
 

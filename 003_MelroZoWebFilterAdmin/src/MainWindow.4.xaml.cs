@@ -36,7 +36,7 @@ using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfSaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using WpfOpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using WpfClickMode = System.Windows.Controls.Primitives.ClickMode;
+using WpfClickMode = System.Windows.Controls.ClickMode;
 using WpfDayOfWeek = System.DayOfWeek;
 using WpfBorder = System.Windows.Controls.Border;
 using QuestPDF.Fluent;
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
     private async void AddAllowed_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || string.IsNullOrWhiteSpace(AllowedInput.Text)) return;
-        await _api.AddSiteAsync(isAllowed: true, AllowedInput.Text);
+        await _api.AddSiteAsync(allowed: true, AllowedInput.Text);
         AllowedInput.Clear();
         await SafeRefreshAsync();
     }
@@ -177,14 +177,14 @@ public partial class MainWindow : Window
     private async void RemoveAllowed_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || AllowedList.SelectedItem is not SiteDto site) return;
-        await _api.DeleteSiteAsync(isAllowed: true, site.Id);
+        await _api.DeleteSiteAsync(allowed: true, site.Id);
         await SafeRefreshAsync();
     }
 
     private async void AddBlocked_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || string.IsNullOrWhiteSpace(BlockedInput.Text)) return;
-        await _api.AddSiteAsync(isAllowed: false, BlockedInput.Text);
+        await _api.AddSiteAsync(allowed: false, BlockedInput.Text);
         BlockedInput.Clear();
         await SafeRefreshAsync();
     }
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
     private async void RemoveBlocked_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || BlockedList.SelectedItem is not SiteDto site) return;
-        await _api.DeleteSiteAsync(isAllowed: false, site.Id);
+        await _api.DeleteSiteAsync(allowed: false, site.Id);
         await SafeRefreshAsync();
     }
 

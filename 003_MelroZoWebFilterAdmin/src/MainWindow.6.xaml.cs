@@ -5,7 +5,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using MelroZo.WebFilter.Admin.Views;
 
 namespace MelroZo.WebFilter.Admin;
 
@@ -13,18 +12,18 @@ public partial class MainWindow : Window
 {
     private static readonly (string Page, string Label)[] NavPages =
     {
-        ("Computers", "Computers"),
-        ("AgeGroups", "Age Groups"),
-        ("Hardware", "Hardware"),
-        ("Temperature", "Temperature"),
-        ("License", "License"),
-        ("Mining", "Mining"),
-        ("Usage", "Usage"),
-        ("Sites", "Sites"),
-        ("Keywords", "Keywords"),
-        ("Limits", "Settings"),
-        ("Logs", "Logs"),
-        ("Server", "Server"),
+        ("computers", "Computers"),
+        ("agegroups", "Age Groups"),
+        ("hardware", "Hardware"),
+        ("temperatures", "Temperature"),
+        ("license", "License"),
+        ("mining", "Mining"),
+        ("usage", "Usage"),
+        ("sites", "Sites"),
+        ("keywords", "Keywords"),
+        ("limits", "Settings"),
+        ("logs", "Logs"),
+        ("server", "Server"),
     };
 
     internal Border ShellBorder, ShellInner, SideBar, UpdateBanner;
@@ -179,21 +178,21 @@ public partial class MainWindow : Window
         TempIconHost = Scroll(TempIconList = new ItemsControl());
         TempListHost = new DataGrid { Visibility = Visibility.Collapsed };
         TempLiveHost = Fill(new DockPanel(), Layer(TempIconHost, TempListHost),
-            Row(TempViewIcon = Tab(TempViewIconText = NewText("Icons"), TempView_Click),
-                TempViewList = Tab(TempViewListText = NewText("List"), TempView_Click),
+            Row(TempViewIcon = Tab(TempViewIconText = NewText("Icons"), TempView_Click, "icons"),
+                TempViewList = Tab(TempViewListText = NewText("List"), TempView_Click, "list"),
                 TempMonitoringEnabled,
                 Btn("Refresh", TempRefresh_Click),
                 TempSearchBox,
                 TempSortBox));
         TempReportHost = Fill(new DockPanel(), TempReportGrid = new DataGrid(),
-            Row(TempReportDay1 = Tab(TempReportDay1Text = NewText("1 day"), TempReportDays_Click),
-                TempReportDay7 = Tab(TempReportDay7Text = NewText("7 days"), TempReportDays_Click)),
+            Row(TempReportDay1 = Tab(TempReportDay1Text = NewText("1 day"), TempReportDays_Click, "1"),
+                TempReportDay7 = Tab(TempReportDay7Text = NewText("7 days"), TempReportDays_Click, "7")),
             Row(TempRepHottestPc = NewText(), TempRepHottestPeak = NewText(), TempRepMaxGpu = NewText(),
                 TempRepWarnMin = NewText(), TempRepCritMin = NewText()));
         TempReportHost.Visibility = Visibility.Collapsed;
         PanelTemperature = Fill(new DockPanel(), Layer(TempLiveHost, TempReportHost),
-            Row(TempTabLive = Tab(TempTabLiveText = NewText("Live"), TempMode_Click),
-                TempTabReport = Tab(TempTabReportText = NewText("Report"), TempMode_Click)),
+            Row(TempTabLive = Tab(TempTabLiveText = NewText("Live"), TempMode_Click, "live"),
+                TempTabReport = Tab(TempTabReportText = NewText("Report"), TempMode_Click, "report")),
             TempSummaryLine = NewText());
 
         // License
@@ -216,10 +215,10 @@ public partial class MainWindow : Window
 
         // Usage
         PanelUsage = Fill(new DockPanel(), Scroll(UsageList = new ItemsControl()),
-            Row(UsageDay0 = Tab(UsageDay0Text = NewText("Today"), UsagePeriod_Click),
-                UsageDay1 = Tab(UsageDay1Text = NewText("1 day"), UsagePeriod_Click),
-                UsageDay7 = Tab(UsageDay7Text = NewText("7 days"), UsagePeriod_Click),
-                UsageDay30 = Tab(UsageDay30Text = NewText("30 days"), UsagePeriod_Click)),
+            Row(UsageDay0 = Tab(UsageDay0Text = NewText("Today"), UsagePeriod_Click, "0"),
+                UsageDay1 = Tab(UsageDay1Text = NewText("1 day"), UsagePeriod_Click, "1"),
+                UsageDay7 = Tab(UsageDay7Text = NewText("7 days"), UsagePeriod_Click, "7"),
+                UsageDay30 = Tab(UsageDay30Text = NewText("30 days"), UsagePeriod_Click, "30")),
             UsagePeriodHint = NewText(),
             Row(UsageCafeDownSpeed = NewText(), UsageCafeUpSpeed = NewText(), UsageTotalDown = NewText(), UsageTotalUp = NewText(),
                 UsageOnlineCount = NewText(), UsageTopName = NewText(), UsageTopTotal = NewText()));
@@ -399,9 +398,9 @@ public partial class MainWindow : Window
         return button;
     }
 
-    private static Border Tab(UIElement child, MouseButtonEventHandler click)
+    private static Border Tab(UIElement child, MouseButtonEventHandler click, object? tag = null)
     {
-        var tab = new Border { Child = child, Background = Brushes.Transparent, Cursor = Cursors.Hand, Padding = new Thickness(8, 4, 8, 4) };
+        var tab = new Border { Child = child, Tag = tag, Background = Brushes.Transparent, Cursor = Cursors.Hand, Padding = new Thickness(8, 4, 8, 4) };
         tab.MouseLeftButtonUp += click;
         return tab;
     }

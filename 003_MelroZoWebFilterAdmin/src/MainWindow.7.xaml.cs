@@ -7,7 +7,7 @@ using Forms = System.Windows.Forms;
 
 namespace MelroZo.WebFilter.Admin;
 
-public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class MainWindow : Window
 {
     private static readonly System.Globalization.CultureInfo TrCulture = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
     private static readonly TimeZoneInfo TurkeyTz = ResolveTurkeyTz();

@@ -724,7 +724,11 @@ internal static class SetupEngine
         if (!string.IsNullOrWhiteSpace(prevIp))
             listenIp = prevIp;
 
-        object cfg = new { listenIp, listenPort = p, ethernetIp };
+        // Onceki dosyadaki diger anahtarlar (or. hashrateApiKey) korunur.
+        var cfg = new Dictionary<string, object?>();
+        foreach (var prev in new[] { previousBinConfig, TryReadJsonObject(Path.Combine(ServerDataDir, "server.json")) })
+            foreach (var kv in prev ?? []) cfg[kv.Key] = kv.Value;
+        cfg["listenIp"] = listenIp; cfg["listenPort"] = p; cfg["ethernetIp"] = ethernetIp;
         WriteJson(Path.Combine(serverBinDir, "server.json"), cfg);
         WriteJson(Path.Combine(ServerDataDir, "server.json"), cfg);
         return p;

@@ -28,7 +28,7 @@ public static class PolicyApplier
         PolicyDto policy,
         string? extensionServerUrl)
     {
-        var blockedDomains = ExpandBlockedSites(policy.BlockedSites)
+        var blockedDomains = ExpandBlockedSites(policy.BlockedSites ?? [])
             .Concat(DohNoiseHosts.All)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -57,7 +57,7 @@ public static class PolicyApplier
             db.ReplaceAllSites(true, allowedDomains);
             db.ReplaceAllSites(false, blockedDomains);
             db.ReplaceAllKeywords(
-                policy.Keywords.Select(k => new FilterDatabase.KeywordDtoLike(k.Keyword, k.Weight)));
+                (policy.Keywords ?? []).Select(k => new FilterDatabase.KeywordDtoLike(k.Keyword, k.Weight)));
             db.SaveSettings(new AppSettings
             {
                 KeywordThreshold = threshold,
@@ -73,7 +73,7 @@ public static class PolicyApplier
             });
             HostsFileBlocker.Apply(blockedDomains, policy.EngineEnabled, forceSafeSearch);
             DohHardening.Apply();
-            BrowserUrlKeywordPolicy.Apply(policy.Keywords.Select(k => (k.Keyword, k.Weight)), engineOn, false);
+            BrowserUrlKeywordPolicy.Apply((policy.Keywords ?? []).Select(k => (k.Keyword, k.Weight)), engineOn, false);
             ApplyFamilyFilter(policy);
             ApplyBrowserExtension(policy, extensionServerUrl);
             ApplyDnsLockConfig(policy);
@@ -86,7 +86,7 @@ public static class PolicyApplier
         {
             AllowedDomains = allowedDomains,
             BlockedDomains = blockedDomains,
-            Keywords = policy.Keywords.Select(k => (k.Keyword, k.Weight)).ToList(),
+            Keywords = (policy.Keywords ?? []).Select(k => (k.Keyword, k.Weight)).ToList(),
             BlockedIps = new HashSet<string>(StringComparer.OrdinalIgnoreCase),
             Settings = new AppSettingsSnapshot
             {
@@ -102,7 +102,7 @@ public static class PolicyApplier
         });
         HostsFileBlocker.Apply(blockedDomains, policy.EngineEnabled, forceSafeSearch);
         DohHardening.Apply();
-        BrowserUrlKeywordPolicy.Apply(policy.Keywords.Select(k => (k.Keyword, k.Weight)), engineOn, false);
+        BrowserUrlKeywordPolicy.Apply((policy.Keywords ?? []).Select(k => (k.Keyword, k.Weight)), engineOn, false);
         ApplyFamilyFilter(policy);
         ApplyBrowserExtension(policy, extensionServerUrl);
         ApplyDnsLockConfig(policy);

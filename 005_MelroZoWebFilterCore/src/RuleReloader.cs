@@ -1,6 +1,5 @@
 using MelroZo.WebFilter.Core.Data;
 using MelroZo.WebFilter.Core.Rules;
-using MelroZo.WebFilter.Core.Inspection;
 
 namespace MelroZo.WebFilter.Core;
 

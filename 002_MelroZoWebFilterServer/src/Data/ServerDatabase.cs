@@ -14,9 +14,13 @@ public sealed partial class ServerDatabase
     private const string DefaultBlockedExtensionsRaw = ".exe,.msi,.zip,.rar,.7z";
     public const long IpLogCsvMaxBytes = 20L * 1024 * 1024;
 
+    /// <summary>Sunucu veri klasörü (server.db'nin klasörü; license.json, blocklists, server.json burada).</summary>
+    public string DataDir { get; }
+
     public ServerDatabase(string dbPath)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(dbPath)!);
+        DataDir = Path.GetDirectoryName(Path.GetFullPath(dbPath))!;
+        Directory.CreateDirectory(DataDir);
         TryClearReadOnly(dbPath);
         _cs = new SqliteConnectionStringBuilder
         {
@@ -25,6 +29,7 @@ public sealed partial class ServerDatabase
             Cache = SqliteCacheMode.Shared
         }.ToString();
         Initialize();
+        ImportServerJson();
     }
 
     public static string DefaultIpLogExportPath()
@@ -471,6 +476,7 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
         using var conn = Open();
         Upsert(conn, "server_config", "listen_ip", listenIp);
         Upsert(conn, "server_config", "listen_port", listenPort.ToString());
+        WriteServerJson(listenIp, listenPort);
     }
 
     public bool HasAdminPassword()

@@ -51,9 +51,7 @@ public sealed class BlocklistPackService
         _db = db;
         _httpFactory = httpFactory;
         _logger = logger;
-        _dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "MelroZoWebFiltre", "Server", "blocklists");
+        _dir = Path.Combine(db.DataDir, "blocklists");
         Directory.CreateDirectory(_dir);
         TryMigrateAwayFromSocialPack();
     }

@@ -28,7 +28,7 @@ public sealed class LicenseCheckWorker : BackgroundService
         {
             try
             {
-                await _license.CheckAsync(verboseResult: true, stoppingToken).ConfigureAwait(false);
+                await _license.CheckAsync(force: true, stoppingToken).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

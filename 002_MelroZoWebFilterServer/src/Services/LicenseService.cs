@@ -50,9 +50,7 @@ public sealed class LicenseService
         _httpFactory = httpFactory;
         _db = db;
         _logger = logger;
-        var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "MelroZoWebFiltre", "Server");
+        var dir = db.DataDir;
         Directory.CreateDirectory(dir);
         _path = Path.Combine(dir, "license.json");
         Load();

@@ -53,14 +53,14 @@ public static class HttpsContentInspector
             var pack = packEarly ?? PackBlocklistStore.TryDescribe(host);
             if (pack.HasValue)
             {
-                await SendBlockedPageAsync(clientSsl, ctx, host, pack.Value.reason, pack.Value.matchType, urlGuess, ct).ConfigureAwait(false);
+                await SendBlockedPageAsync(clientSsl, ctx, host, pack.Value.Rule, pack.Value.Category, urlGuess, ct).ConfigureAwait(false);
                 return;
             }
 
             var classified = classifiedEarly ?? KeywordBlockStore.ClassifyUrlHit(host, urlGuess);
             if (classified.HasValue)
             {
-                await SendBlockedPageAsync(clientSsl, ctx, host, classified.Value.reason, classified.Value.matchType, urlGuess, ct).ConfigureAwait(false);
+                await SendBlockedPageAsync(clientSsl, ctx, host, classified.Value.Description, classified.Value.Hit, urlGuess, ct).ConfigureAwait(false);
                 return;
             }
 
@@ -159,7 +159,7 @@ public static class HttpsContentInspector
             if (pack.HasValue)
             {
                 releaseGate();
-                await SendBlockedPageAsync(clientSsl, ctx, host, pack.Value.reason, pack.Value.matchType, fullUrl, ct).ConfigureAwait(false);
+                await SendBlockedPageAsync(clientSsl, ctx, host, pack.Value.Rule, pack.Value.Category, fullUrl, ct).ConfigureAwait(false);
                 return;
             }
 
@@ -169,7 +169,7 @@ public static class HttpsContentInspector
             if (glossary.HasValue)
             {
                 releaseGate();
-                await SendBlockedPageAsync(clientSsl, ctx, host, glossary.Value.reason, glossary.Value.matchType, fullUrl, ct).ConfigureAwait(false);
+                await SendBlockedPageAsync(clientSsl, ctx, host, glossary.Value.Description, glossary.Value.Hit, fullUrl, ct).ConfigureAwait(false);
                 return;
             }
 

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Text.Json;
+using MelroZo.WebFilter.Core.Vpn;
 
 namespace MelroZo.WebFilter.Core.BlockPage;
 

@@ -44,7 +44,7 @@ public sealed class DnsIpCache : IDisposable
 
     public void Put(string? domain, string? ip)
     {
-        domain = FilterDatabase.NormalizeDomain(domain);
+        domain = FilterDatabase.NormalizeDomain(domain ?? "");
         if (string.IsNullOrWhiteSpace(domain) || string.IsNullOrWhiteSpace(ip))
             return;
 

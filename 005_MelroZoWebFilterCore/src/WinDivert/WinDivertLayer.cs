@@ -3,7 +3,7 @@ namespace MelroZo.WebFilter.Core.WinDivert;
 /// <summary>
 /// WinDivert katmanı — NETWORK, NETWORK_FORWARD, FLOW, SOCKET, REFLECT.
 /// </summary>
-public enum WinDivertLayer : byte
+public enum WinDivertLayer : int
 {
     /// <summary>NETWORK.</summary>
     Network = 0,

@@ -79,7 +79,7 @@ public static class MiningEndpoints
                 ocNote = applyErr;
             }
 
-            return Results.Ok(new { ok = true, ocNote });
+            return Results.Ok(new { ok = true, note = ocNote });
         });
 
         app.MapGet("/api/v1/mining/oc", async (long computerId, HashrateOcService oc, CancellationToken ct) =>

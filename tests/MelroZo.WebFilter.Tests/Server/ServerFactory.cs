@@ -1,0 +1,31 @@
+using System.Net.Http.Json;
+using MelroZo.WebFilter.Contracts;
+using MelroZo.WebFilter.Server.Data;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace MelroZo.WebFilter.Tests.Server;
+
+/// <summary>The real server Program over a temp data folder (the DataDir setting).</summary>
+public sealed class ServerFactory : WebApplicationFactory<Program>
+{
+    public string DataDir { get; } = Directory.CreateTempSubdirectory("melrozo-server-").FullName;
+
+    public ServerDatabase Db => Services.GetRequiredService<ServerDatabase>();
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("DataDir", DataDir);
+
+    public async Task<RegisterResponse> RegisterAsync(HttpClient client, string mac, string guid)
+    {
+        var resp = await client.PostAsJsonAsync("/api/v1/register", new RegisterRequest { MachineGuid = guid, Hostname = "MASA-" + guid, MacAddress = mac });
+        resp.EnsureSuccessStatusCode();
+        return (await resp.Content.ReadFromJsonAsync<RegisterResponse>())!;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        try { Directory.Delete(DataDir, true); } catch { }
+    }
+}
