@@ -19,4 +19,11 @@ public partial class MiningView : System.Windows.Controls.UserControl
 
         this.ShowTab(tag);
     }
+
+    private static T? FindParent<T>(DependencyObject? node) where T : DependencyObject
+    {
+        while (node != null && node is not T)
+            node = node is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node);
+        return node as T;
+    }
 }

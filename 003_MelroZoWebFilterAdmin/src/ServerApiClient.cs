@@ -201,6 +201,23 @@ public sealed class ServerApiClient
         throw new InvalidOperationException(string.IsNullOrWhiteSpace(body) ? $"HTTP {(int)resp.StatusCode}" : body);
     }
 
+    public Task StartRemoteAsync(long computerId) => PostRemoteAsync($"api/v1/computers/{computerId}/remote/start");
+
+    public Task StopRemoteAsync(long computerId) => PostRemoteAsync($"api/v1/computers/{computerId}/remote/stop");
+
+    public async Task<RemoteSessionStatusDto> GetRemoteStatusAsync(long computerId)
+        => await _http.GetFromJsonAsync<RemoteSessionStatusDto>($"api/v1/computers/{computerId}/remote/status", JsonOpts)
+           ?? new RemoteSessionStatusDto { ComputerId = computerId };
+
+    private async Task PostRemoteAsync(string url)
+    {
+        var resp = await _http.PostAsync(url, null);
+        if (resp.IsSuccessStatusCode)
+            return;
+        var body = await resp.Content.ReadAsStringAsync();
+        throw new InvalidOperationException(string.IsNullOrWhiteSpace(body) ? $"HTTP {(int)resp.StatusCode}" : body);
+    }
+
     public Task<string?> MonitorOffAsync(IReadOnlyList<long> computerIds)
         => PostMiningAsync("api/v1/computers/monitor-off", new MiningAssignRequest { ComputerIds = computerIds.ToList() });
 
