@@ -43,10 +43,10 @@ public static class AdminEndpoints
         // ----- Uzak bağlantı (RemoteWindow) -----
         app.MapPost("/api/v1/computers/{id:long}/remote/start", (long id) => db.QueueRemoteStart(id)
             ? Results.Ok(new { ok = true })
-            : Results.BadRequest(new { ok = false, error = "Uzak bağlantı başlatılamadı: PC yok veya bekleyen başka bir komut var." }));
+            : Results.Text("Uzak bağlantı başlatılamadı: PC yok veya bekleyen başka bir komut var.", statusCode: 409));
         app.MapPost("/api/v1/computers/{id:long}/remote/stop", (long id) => db.QueueRemoteStop(id)
             ? Results.Ok(new { ok = true })
-            : Results.BadRequest(new { ok = false, error = "Uzak bağlantı durdurulamadı: PC yok veya bekleyen başka bir komut var." }));
+            : Results.Text("Uzak bağlantı durdurulamadı: PC yok veya bekleyen başka bir komut var.", statusCode: 409));
         app.MapGet("/api/v1/computers/{id:long}/remote/status", (long id) =>
         {
             var pc = db.GetComputer(id);
@@ -86,10 +86,12 @@ public static class AdminEndpoints
         });
         app.MapPost("/api/v1/blocklists/social/refresh", async (BlocklistPackService packs, CancellationToken ct) =>
         {
+            var started = DateTime.UtcNow;
             await packs.UpdateIfDueAsync(ct, force: true);
-            if (packs.LastError is { } err)
-                return Results.Json(new { ok = false, error = err }, statusCode: 502);
+            // Başarıda SetBlocklistSocialMeta zamanı yazar; LastError'ı arkadaki BlocklistUpdateWorker sıfırlayabilir.
             var s = db.GetSettings();
+            if (!DateTime.TryParse(s.BlocklistSocialUpdatedUtc, null, DateTimeStyles.RoundtripKind, out var updated) || updated.ToUniversalTime() < started)
+                return Results.Json(new { ok = false, error = packs.LastError ?? "Engel listesi indirilemedi. Biraz sonra tekrar deneyin." }, statusCode: 502);
             return Results.Ok(new { ok = true, version = s.BlocklistSocialVersion, count = s.BlocklistSocialCount });
         });
 

@@ -221,12 +221,21 @@ public sealed partial class ServerDatabase
         string? firstPath = null;
         StreamWriter? csv = null, txt = null;
         var part = 0;
+        long csvBytes = 0;
         var maxId = lastId;
         try
         {
             foreach (var l in ReadLogs(cmd, "WHERE l.id > $last ORDER BY l.id"))
             {
-                if (csv == null || csv.BaseStream.Length >= IpLogCsvMaxBytes)
+                string[] row =
+                [
+                    l.ComputerName ?? "", l.MacAddress ?? "", l.LocalIp ?? "", l.ExitIp ?? "", l.ExitIpV6 ?? "",
+                    l.TimeLocal, l.Url ?? l.Domain ?? "", l.RemotePort.ToString(CultureInfo.InvariantCulture),
+                    l.RemoteIp ?? "", l.ActionTr, l.MatchTypeTr, l.Domain ?? "", l.Protocol ?? ""
+                ];
+                var line = CsvLine(row);
+                var lineBytes = Encoding.UTF8.GetByteCount(line) + Environment.NewLine.Length;
+                if (csv == null || txt == null || csvBytes + lineBytes > IpLogCsvMaxBytes)
                 {
                     csv?.Dispose();
                     txt?.Dispose();
@@ -236,18 +245,14 @@ public sealed partial class ServerDatabase
                     firstPath ??= csvPath;
                     csv = new StreamWriter(csvPath, false, new UTF8Encoding(true));
                     txt = new StreamWriter(Path.Combine(dir, name + ".txt"), false, new UTF8Encoding(true));
-                    csv.WriteLine(string.Join(",", cols.Select(CsvEscape)));
-                    txt!.WriteLine(string.Join('\t', cols));
+                    var header = CsvLine(cols);
+                    csv.WriteLine(header);
+                    csvBytes = 3 /* BOM */ + Encoding.UTF8.GetByteCount(header) + Environment.NewLine.Length;
+                    txt.WriteLine(string.Join('\t', cols));
                 }
-                string[] row =
-                [
-                    l.ComputerName ?? "", l.MacAddress ?? "", l.LocalIp ?? "", l.ExitIp ?? "", l.ExitIpV6 ?? "",
-                    l.TimeLocal, l.Url ?? l.Domain ?? "", l.RemotePort.ToString(CultureInfo.InvariantCulture),
-                    l.RemoteIp ?? "", l.ActionTr, l.MatchTypeTr, l.Domain ?? "", l.Protocol ?? ""
-                ];
-                csv.WriteLine(string.Join(",", row.Select(CsvEscape)));
-                txt!.WriteLine(string.Join('\t', row.Select(v => v.Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' '))));
-                csv.Flush();
+                csv.WriteLine(line);
+                csvBytes += lineBytes;
+                txt.WriteLine(string.Join('\t', row.Select(v => v.Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' '))));
                 maxId = l.Id;
             }
         }
@@ -263,8 +268,8 @@ public sealed partial class ServerDatabase
         return firstPath;
     }
 
-    private static string CsvEscape(string v)
-        => v.IndexOfAny([',', '"', '\r', '\n']) >= 0 ? "\"" + v.Replace("\"", "\"\"") + "\"" : v;
+    private static string CsvLine(IEnumerable<string> values)
+        => string.Join(",", values.Select(v => v.IndexOfAny([',', '"', '\r', '\n']) >= 0 ? "\"" + v.Replace("\"", "\"\"") + "\"" : v));
 
     private static IEnumerable<IpLogViewDto> ReadLogs(SqliteCommand cmd, string tail)
     {

@@ -268,14 +268,13 @@ public sealed class AdminRouteTests(AdminServer server) : IClassFixture<AdminSer
     public async Task Remote_routes_queue_commands_and_report_status()
     {
         var id = server.Register("pc7");
-        using var http = new HttpClient { BaseAddress = new Uri(server.BaseUrl) };
-        (await http.PostAsync($"api/v1/computers/{id}/remote/start", null)).EnsureSuccessStatusCode();
+        await Api.StartRemoteAsync(id);
         Assert.Equal("remote_start", Db.GetComputer(id)!.PendingCommand);
-        var st = await http.GetFromJsonAsync<RemoteSessionStatusDto>($"api/v1/computers/{id}/remote/status");
-        Assert.True(st!.AgentOnline && !st.ViewerConnected && st.ComputerId == id);
-        (await http.PostAsync($"api/v1/computers/{id}/remote/stop", null)).EnsureSuccessStatusCode();
+        var st = await Api.GetRemoteStatusAsync(id);
+        Assert.True(st.AgentOnline && !st.ViewerConnected && st.ComputerId == id);
+        await Api.StopRemoteAsync(id);
         Assert.Equal("remote_stop", Db.GetComputer(id)!.PendingCommand);
-        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("api/v1/computers/999999/remote/status")).StatusCode);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Api.StartRemoteAsync(999_999));
     }
 
     private sealed record MinersBody(List<MinerRow> Packages);
