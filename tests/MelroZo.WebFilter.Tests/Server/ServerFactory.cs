@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using MelroZo.WebFilter.Contracts;
 using MelroZo.WebFilter.Server.Data;
@@ -14,7 +15,10 @@ public sealed class ServerFactory : WebApplicationFactory<Program>
 
     public ServerDatabase Db => Services.GetRequiredService<ServerDatabase>();
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("DataDir", DataDir);
+    // Outside servers (GitHub, blocklist mirrors, pools) are sent to a closed loopback port; loopback itself goes direct.
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("DataDir", DataDir)
+        .ConfigureServices(s => s.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() =>
+            new HttpClientHandler { Proxy = new WebProxy("http://127.0.0.1:9", BypassOnLocal: true), UseProxy = true })));
 
     public async Task<RegisterResponse> RegisterAsync(HttpClient client, string mac, string guid)
     {
