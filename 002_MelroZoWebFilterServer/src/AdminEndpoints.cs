@@ -193,7 +193,6 @@ public static class AdminEndpoints
         {
             packages = PearlMinerCatalog.Packages.Select(p => new
             {
-                id = p.Id,
                 name = p.Name,
                 version = p.Version,
                 ready = library.IsReady(p.Id),

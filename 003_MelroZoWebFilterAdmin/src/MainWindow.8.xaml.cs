@@ -56,7 +56,12 @@ public partial class MainWindow : Window
         ApplyLocalVersionUi();
         PanelMining.Notice += (who, title, text) =>
         {
-            try { _tray?.ShowBalloonTip(4000, who + " · " + title, string.IsNullOrWhiteSpace(text) ? title : text, Forms.ToolTipIcon.Info); }
+            text = string.IsNullOrWhiteSpace(text) ? title : text;
+            _blockNotifs.Insert(0, new BlockNotificationItem { IsMining = true, ComputerName = who, Target = title, DetailOverride = text, TimeLocal = DateTime.Now });
+            while (_blockNotifs.Count > 200)
+                _blockNotifs.RemoveAt(_blockNotifs.Count - 1);
+            ApplyNotifPanelState();
+            try { _tray?.ShowBalloonTip(4000, who + " · " + title, text, Forms.ToolTipIcon.Info); }
             catch { }
         };
 

@@ -2,9 +2,9 @@
 // 003 Admin's LicenseCertificatePdf calls. The fluent calls build a tree of boxes. GeneratePdf lays the tree out
 // (columns, rows, layers, padding, borders, backgrounds, alignment, wrapped text) and writes the PDF itself.
 // It uses the standard Helvetica fonts, with Turkish letters added through a /Differences encoding. Font
-// families are not embedded, and text widths are estimated. Images may be 8-bit non-interlaced PNG.
+// families are not embedded, and text widths are estimated. Images are not decoded: Image() only outlines its area
+// (the Admin ships no logo, so LicenseCertificatePdf draws its own "VIP" box instead).
 using System.Globalization;
-using System.IO.Compression;
 using System.Text;
 using QuestPDF.Infrastructure;
 
@@ -195,7 +195,7 @@ namespace QuestPDF.Fluent
 
         public static ImageDescriptor Image(this IContainer c, byte[] imageData)
         {
-            ((Box)c).Child = new ImageNode(PngImage.TryDecode(imageData));
+            ((Box)c).Border = 0.5f;
             return new ImageDescriptor();
         }
 
@@ -397,112 +397,10 @@ namespace QuestPDF.Fluent
         }
     }
 
-    internal sealed class ImageNode(PngImage? image) : Node
-    {
-        public override (float W, float H) Measure(float width) =>
-            image == null ? (0, 0) : (width, width * image.Height / image.Width);
-
-        public override void Draw(Canvas g, float x, float y, float w, float h)
-        {
-            if (image == null) return;
-            var scale = Math.Min(w / image.Width, h / image.Height);
-            float iw = image.Width * scale, ih = image.Height * scale;
-            g.Image(image, x + (w - iw) / 2, y + (h - ih) / 2, iw, ih);
-        }
-    }
-
-    /// <summary>8-bit non-interlaced PNG decoded into colour bytes and an optional alpha mask.</summary>
-    internal sealed class PngImage
-    {
-        public int Width, Height, Channels;
-        public byte[] Pixels = [];
-        public byte[]? Alpha;
-
-        public static PngImage? TryDecode(byte[] data)
-        {
-            try
-            {
-                if (data.Length < 8 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G') return null;
-                int w = 0, h = 0, type = 0, pos = 8;
-                byte[] palette = [], trns = [];
-                var idat = new MemoryStream();
-                while (pos + 8 <= data.Length)
-                {
-                    var len = (data[pos] << 24) | (data[pos + 1] << 16) | (data[pos + 2] << 8) | data[pos + 3];
-                    var kind = Encoding.ASCII.GetString(data, pos + 4, 4);
-                    var body = data.AsSpan(pos + 8, len);
-                    if (kind == "IHDR")
-                    {
-                        w = (body[0] << 24) | (body[1] << 16) | (body[2] << 8) | body[3];
-                        h = (body[4] << 24) | (body[5] << 16) | (body[6] << 8) | body[7];
-                        type = body[9];
-                        if (body[8] != 8 || body[12] != 0) return null;
-                    }
-                    else if (kind == "PLTE") palette = body.ToArray();
-                    else if (kind == "tRNS") trns = body.ToArray();
-                    else if (kind == "IDAT") idat.Write(body);
-                    pos += 12 + len;
-                }
-
-                var bpp = type switch { 0 => 1, 2 => 3, 3 => 1, 4 => 2, 6 => 4, _ => 0 };
-                if (bpp == 0 || w <= 0 || h <= 0) return null;
-                idat.Position = 0;
-                using var z = new ZLibStream(idat, CompressionMode.Decompress);
-                var raw = new MemoryStream();
-                z.CopyTo(raw);
-                var src = raw.ToArray();
-                var stride = w * bpp;
-                var px = new byte[stride * h];
-                for (var row = 0; row < h; row++)
-                {
-                    var filter = src[row * (stride + 1)];
-                    for (var i = 0; i < stride; i++)
-                    {
-                        int a = i >= bpp ? px[row * stride + i - bpp] : 0;
-                        int b = row > 0 ? px[(row - 1) * stride + i] : 0;
-                        int c = i >= bpp && row > 0 ? px[(row - 1) * stride + i - bpp] : 0;
-                        int v = src[row * (stride + 1) + 1 + i];
-                        int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-                        px[row * stride + i] = (byte)(filter switch
-                        {
-                            1 => v + a,
-                            2 => v + b,
-                            3 => v + (a + b) / 2,
-                            4 => v + (pa <= pb && pa <= pc ? a : pb <= pc ? b : c),
-                            _ => v
-                        });
-                    }
-                }
-
-                var colour = type is 2 or 3 or 6 ? 3 : 1;
-                var img = new PngImage { Width = w, Height = h, Channels = colour, Pixels = new byte[w * h * colour] };
-                if (type is 4 or 6 || (type == 3 && trns.Length > 0)) img.Alpha = new byte[w * h];
-                for (var i = 0; i < w * h; i++)
-                {
-                    if (type == 3)
-                    {
-                        var idx = px[i];
-                        Array.Copy(palette, idx * 3, img.Pixels, i * 3, 3);
-                        if (img.Alpha != null) img.Alpha[i] = idx < trns.Length ? trns[idx] : (byte)255;
-                        continue;
-                    }
-                    Array.Copy(px, i * bpp, img.Pixels, i * colour, colour);
-                    if (img.Alpha != null) img.Alpha[i] = px[i * bpp + bpp - 1];
-                }
-                return img;
-            }
-            catch
-            {
-                return null;
-            }
-        }
-    }
-
     /// <summary>Page drawing operations in top-left coordinates, turned into PDF content operators.</summary>
     internal sealed class Canvas(float pageHeight)
     {
         public readonly StringBuilder Ops = new();
-        public readonly List<PngImage> Images = new();
 
         private static string F(float v) => v.ToString("0.###", CultureInfo.InvariantCulture);
 
@@ -533,12 +431,6 @@ namespace QuestPDF.Fluent
             }
             Ops.Append($"BT /{(style.IsBold == true ? "F2" : "F1")} {F(style.Size ?? 12)} Tf {Rgb(style.Color ?? Colors.Black)} rg " +
                        $"{F(x)} {F(pageHeight - baseline)} Td ({sb}) Tj ET\n");
-        }
-
-        public void Image(PngImage image, float x, float y, float w, float h)
-        {
-            Ops.Append($"q {F(w)} 0 0 {F(h)} {F(x)} {F(pageHeight - y - h)} cm /Im{Images.Count} Do Q\n");
-            Images.Add(image);
         }
 
         /// <summary>WinAnsi byte, with the Turkish letters placed where /Differences puts their glyphs.</summary>
@@ -608,19 +500,9 @@ namespace QuestPDF.Fluent
                 page.Root.Draw(canvas, m, m, pw - 2 * m, Math.Min(contentH, ph - 2 * m));
                 TextNode.PageStyle = null;
 
-                var xobjects = new StringBuilder();
-                for (var i = 0; i < canvas.Images.Count; i++)
-                {
-                    var img = canvas.Images[i];
-                    var mask = img.Alpha == null ? "" :
-                        $" /SMask {Add($"<< /Type /XObject /Subtype /Image /Width {img.Width} /Height {img.Height} /ColorSpace /DeviceGray /BitsPerComponent 8 /Filter /FlateDecode >>", Deflate(img.Alpha))} 0 R";
-                    var space = img.Channels == 3 ? "/DeviceRGB" : "/DeviceGray";
-                    xobjects.Append($" /Im{i} {Add($"<< /Type /XObject /Subtype /Image /Width {img.Width} /Height {img.Height} /ColorSpace {space} /BitsPerComponent 8 /Filter /FlateDecode{mask} >>", Deflate(img.Pixels))} 0 R");
-                }
-
                 var content = Add("<< >>", Encoding.Latin1.GetBytes(canvas.Ops.ToString()));
                 kids.Add(Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {pw.ToString(CultureInfo.InvariantCulture)} {ph.ToString(CultureInfo.InvariantCulture)}] " +
-                             $"/Resources << /Font << /F1 {font} 0 R /F2 {bold} 0 R >> /XObject <<{xobjects} >> >> /Contents {content} 0 R >>"));
+                             $"/Resources << /Font << /F1 {font} 0 R /F2 {bold} 0 R >> >> /Contents {content} 0 R >>"));
             }
 
             objects[0] = Encoding.ASCII.GetBytes("<< /Type /Catalog /Pages 2 0 R >>");
@@ -642,13 +524,6 @@ namespace QuestPDF.Fluent
             tail.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
             pdf.Write(Encoding.ASCII.GetBytes(tail.ToString()));
             return pdf.ToArray();
-        }
-
-        private static byte[] Deflate(byte[] data)
-        {
-            var ms = new MemoryStream();
-            using (var z = new ZLibStream(ms, CompressionLevel.Optimal, leaveOpen: true)) z.Write(data);
-            return ms.ToArray();
         }
     }
 }

@@ -44,14 +44,10 @@ typedef void *HANDLE;
 #define WINDIVERT_LAYER_REFLECT 4
 #define WINDIVERT_FLAG_SNIFF 0x1
 #define WINDIVERT_FLAG_RECV_ONLY 0x4
-#define WINDIVERT_FLAG_SEND_ONLY 0x8
 #define WINDIVERT_FLAGS_ALL 0x3F
 #define WINDIVERT_PRIORITY_MAX 30000
 #define WINDIVERT_SHUTDOWN_RECV 1
 #define WINDIVERT_SHUTDOWN_SEND 2
-#define WINDIVERT_HELPER_NO_IP_CHECKSUM 1
-#define WINDIVERT_HELPER_NO_TCP_CHECKSUM 8
-#define WINDIVERT_HELPER_NO_UDP_CHECKSUM 16
 
 typedef struct
 {
@@ -218,8 +214,7 @@ static int load_capture(handle *p, const char *path)
 EXPORT HANDLE WinDivertOpen(const char *filter, int layer, int16_t priority, uint64_t flags)
 {
     if (!filter || layer < 0 || layer > WINDIVERT_LAYER_REFLECT || (flags & ~(uint64_t)WINDIVERT_FLAGS_ALL) ||
-        priority < -WINDIVERT_PRIORITY_MAX || priority > WINDIVERT_PRIORITY_MAX ||
-        (flags & WINDIVERT_FLAG_RECV_ONLY && flags & WINDIVERT_FLAG_SEND_ONLY))
+        priority < -WINDIVERT_PRIORITY_MAX || priority > WINDIVERT_PRIORITY_MAX)
     {
         errno = ERROR_INVALID_PARAMETER;
         return INVALID_HANDLE_VALUE;
@@ -233,7 +228,7 @@ EXPORT HANDLE WinDivertOpen(const char *filter, int layer, int16_t priority, uin
     p->layer = layer;
     p->flags = flags;
     const char *cap = getenv("WINDIVERT_CAPTURE");
-    int err = cap && *cap && !(flags & WINDIVERT_FLAG_SEND_ONLY) ? load_capture(p, cap) : 0;
+    int err = cap && *cap ? load_capture(p, cap) : 0;
     const char *log = getenv("WINDIVERT_SENDLOG");
     if (!err && log && *log && !(p->sendlog = fopen(log, "a")))
         err = ERROR_FILE_NOT_FOUND;
@@ -257,11 +252,6 @@ EXPORT BOOL WinDivertRecv(HANDLE h, void *pPacket, uint32_t packetLen, uint32_t 
     handle *p = acquire(h);
     if (!p)
         return fail(ERROR_INVALID_HANDLE);
-    if (p->flags & WINDIVERT_FLAG_SEND_ONLY)
-    {
-        release(p);
-        return fail(ERROR_INVALID_PARAMETER);
-    }
     while (!p->head && !p->shut_recv && !p->closing)
         pthread_cond_wait(&p->cond, &p->lock);
     packet *pk = p->head;
@@ -379,46 +369,26 @@ static uint16_t fold(uint32_t s)
 
 EXPORT BOOL WinDivertHelperCalcChecksums(void *pPacket, uint32_t packetLen, WINDIVERT_ADDRESS *pAddr, uint64_t flags)
 {
+    /* IPv4 only (PacketForge's packets); flags (the NO_*_CHECKSUM bits) are not used by the callers. */
+    (void)flags;
     uint8_t *pk = pPacket;
-    if (!pk || packetLen < 20)
+    if (!pk || packetLen < 20 || (pk[0] >> 4) != 4)
         return fail(ERROR_INVALID_PARAMETER);
-    uint32_t hdr, len, s;
-    int proto;
-    if ((pk[0] >> 4) == 4)
-    {
-        hdr = (pk[0] & 0x0F) * 4u;
-        len = (uint32_t)(pk[2] << 8 | pk[3]);
-        if (hdr < 20 || len < hdr || len > packetLen)
-            return fail(ERROR_INVALID_PARAMETER);
-        if (!(flags & WINDIVERT_HELPER_NO_IP_CHECKSUM))
-        {
-            pk[10] = pk[11] = 0;
-            uint16_t c = fold(sum16(pk, hdr, 0));
-            pk[10] = (uint8_t)(c >> 8), pk[11] = (uint8_t)c;
-        }
-        proto = pk[9];
-        s = sum16(pk + 12, 8, 0);
-    }
-    else if ((pk[0] >> 4) == 6 && packetLen >= 40)
-    {
-        hdr = 40;
-        len = 40u + (uint32_t)(pk[4] << 8 | pk[5]);
-        if (len > packetLen)
-            return fail(ERROR_INVALID_PARAMETER);
-        proto = pk[6];
-        s = sum16(pk + 8, 32, 0);
-    }
-    else
+    uint32_t hdr = (pk[0] & 0x0F) * 4u, len = (uint32_t)(pk[2] << 8 | pk[3]);
+    if (hdr < 20 || len < hdr || len > packetLen)
         return fail(ERROR_INVALID_PARAMETER);
+    pk[10] = pk[11] = 0;
+    uint16_t c = fold(sum16(pk, hdr, 0));
+    pk[10] = (uint8_t)(c >> 8), pk[11] = (uint8_t)c;
 
+    int proto = pk[9];
     uint8_t *t = pk + hdr;
     uint32_t tlen = len - hdr;
-    int off = proto == 6 && tlen >= 20 && !(flags & WINDIVERT_HELPER_NO_TCP_CHECKSUM) ? 16
-            : proto == 17 && tlen >= 8 && !(flags & WINDIVERT_HELPER_NO_UDP_CHECKSUM) ? 6 : -1;
+    int off = proto == 6 && tlen >= 20 ? 16 : proto == 17 && tlen >= 8 ? 6 : -1;
     if (off >= 0)
     {
         t[off] = t[off + 1] = 0;
-        uint16_t c = fold(sum16(t, tlen, s + (uint32_t)proto + tlen));
+        c = fold(sum16(t, tlen, sum16(pk + 12, 8, 0) + (uint32_t)proto + tlen));
         if (proto == 17 && c == 0) c = 0xFFFF;
         t[off] = (uint8_t)(c >> 8), t[off + 1] = (uint8_t)c;
     }

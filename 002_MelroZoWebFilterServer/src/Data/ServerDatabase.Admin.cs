@@ -196,12 +196,6 @@ public sealed partial class ServerDatabase
         cmd.ExecuteNonQuery();
     }
 
-    public bool IpLogAutoExportEnabled()
-    {
-        using var conn = Open();
-        return Get(conn, "settings", "iplog_auto_export", "1") != "0";
-    }
-
     /// <summary>
     /// iplog_last_exported_id'den sonraki kayıtları iplog_export_path klasörüne CSV + TXT yazar
     /// (her CSV parçası en fazla IpLogCsvMaxBytes). İlk CSV yolunu döner; yeni kayıt yoksa klasör + "(yeni kayit yok)".

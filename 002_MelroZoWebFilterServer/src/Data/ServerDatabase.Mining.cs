@@ -117,7 +117,7 @@ ORDER BY c.display_name";
                     Coin = r.IsDBNull(9) ? null : r.GetString(9),
                     MinerId = r.IsDBNull(10) ? null : r.GetString(10),
                     ExtraArgs = r.IsDBNull(11) ? null : r.GetString(11),
-                    Note = r.IsDBNull(12) ? "" : r.GetString(12),
+                    Note = !online ? "Bilgisayar kapalı" : r.IsDBNull(12) ? "" : r.GetString(12),
                     Running = online && r.GetInt64(13) != 0,
                     HashrateMhs = r.GetDouble(14),
                     FanMode = r.GetString(15),

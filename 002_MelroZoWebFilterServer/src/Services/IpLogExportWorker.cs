@@ -5,7 +5,7 @@ namespace MelroZo.WebFilter.Server.Services;
 
 /// <summary>
 /// Her gün iplog_export_hour:iplog_export_minute'te (sunucu saati) yeni IP kayıtlarını
-/// iplog_export_path'e CSV + TXT yazar (iplog_auto_export), ardından log_retention_days'ten eski kayıtları siler.
+/// iplog_export_path'e CSV + TXT yazar (otomatik dışa aktarma hep açık; GetSettings IpLogAutoExport=true), ardından log_retention_days'ten eski kayıtları siler.
 /// O saat geçmişken başlarsa o günün işini hemen yapar.
 /// </summary>
 public sealed class IpLogExportWorker : BackgroundService
@@ -31,8 +31,7 @@ public sealed class IpLogExportWorker : BackgroundService
                 var due = now.Date.AddHours(Math.Clamp(s.IpLogExportHour, 0, 23)).AddMinutes(Math.Clamp(s.IpLogExportMinute, 0, 59));
                 if (_lastRunDay != now.Date && now >= due)
                 {
-                    if (_db.IpLogAutoExportEnabled())
-                        _logger.LogInformation("IP log günlük dışa aktarma: {Path}", _db.ExportIpLogs());
+                    _logger.LogInformation("IP log günlük dışa aktarma: {Path}", _db.ExportIpLogs());
                     if (s.LogRetentionDays > 0)
                         _db.PurgeOldLogs(s.LogRetentionDays);
                     _lastRunDay = now.Date;

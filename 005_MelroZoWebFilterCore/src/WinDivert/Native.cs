@@ -42,14 +42,10 @@ public enum WinDivertParam
     QueueLength = 0,
     QueueTime = 1,
     QueueSize = 2,
-    VersionMajor = 3,
-    VersionMinor = 4,
 }
 
 /// <summary>WINDIVERT_SHUTDOWN_*.</summary>
 public enum WinDivertShutdownMode
 {
-    Recv = 1,
-    Send = 2,
     Both = 3,
 }

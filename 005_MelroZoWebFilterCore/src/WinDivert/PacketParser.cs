@@ -21,7 +21,6 @@ public static class PacketParser
         public ushort DstPort;
         public int PayloadOffset;
         public int PayloadLength;
-        public readonly bool IsTcp => HasPorts && Protocol == Tcp;
         public readonly bool IsUdp => HasPorts && Protocol == Udp;
     }
 

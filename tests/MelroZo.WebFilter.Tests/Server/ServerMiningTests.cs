@@ -79,6 +79,16 @@ public class ServerMiningTests : IClassFixture<ServerFactory>
         await _c.DeleteAsync("/api/v1/mining/errors");
         Assert.Empty((await DeskAsync())!.Errors!);
 
+        // A PC past the online window shows as switched off, not with its last report.
+        using (var conn = _f.Db.Open())
+        using (var cmd = conn.CreateCommand())
+        {
+            cmd.CommandText = $"UPDATE computers SET last_seen='2000-01-01T00:00:00.0000000Z' WHERE id={pc.ComputerId}";
+            cmd.ExecuteNonQuery();
+        }
+        var off = (await DeskAsync())!.Pcs.Single(p => p.ComputerId == pc.ComputerId);
+        Assert.Equal((false, false, "Bilgisayar kapalı"), (off.Online, off.Running, off.Note));
+
         report.AgentToken = "wrong";
         Assert.Equal(HttpStatusCode.Unauthorized, (await _c.PostAsJsonAsync("/api/v1/mining/report", report)).StatusCode);
     }

@@ -31,7 +31,7 @@ public sealed class MinerLibraryService
     public bool IsReady(string id) => ArchivePath(id) != null;
 
     /// <summary>Sunucudaki arşivin sürümü (yoksa null).</summary>
-    public string? InstalledVersion(string id)
+    private string? InstalledVersion(string id)
     {
         var path = Path.Combine(_dir, id + ".version");
         return ArchivePath(id) != null && File.Exists(path) ? File.ReadAllText(path).Trim() : null;
