@@ -54,7 +54,7 @@ public static class InternetAddress
         if ((b[0] & 0xFE) == 0xFC) return false;
         for (var i = 0; i < 15; i++)
             if (b[i] != 0) return true;
-        return b[15] != 1;
+        return b[15] > 1;
     }
 
     public static bool IsPublicInternet(string ip)

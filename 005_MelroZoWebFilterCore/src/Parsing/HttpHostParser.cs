@@ -36,7 +36,7 @@ public static partial class HttpHostParser
             return false;
 
         host = hostMatch.Groups[1].Value.Trim().ToLowerInvariant();
-        var colon = host.IndexOf(':');
+        var colon = host.IndexOf(':', host.StartsWith('[') ? Math.Max(0, host.IndexOf(']')) : 0);
         if (colon > 0)
             host = host[..colon];
 

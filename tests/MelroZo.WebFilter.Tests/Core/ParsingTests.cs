@@ -117,6 +117,8 @@ public class ParsingTests
         var req = Encoding.ASCII.GetBytes("GET /a?b=1 HTTP/1.1\r\nUser-Agent: x\r\nHost: WWW.Example.com:8080\r\n\r\n");
         Assert.True(HttpHostParser.TryGetHostAndPath(req, out var host, out var path, out _));
         Assert.Equal(("www.example.com", "/a?b=1"), (host, path));
+        Assert.True(HttpHostParser.TryGetHostAndPath("GET / HTTP/1.1\r\nHost: [2001:db8::1]:80\r\n\r\n"u8, out host, out _, out _));
+        Assert.Equal("[2001:db8::1]", host);
     }
 
     [Fact]
