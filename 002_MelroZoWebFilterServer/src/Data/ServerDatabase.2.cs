@@ -264,10 +264,7 @@ ON CONFLICT(computer_id, day) DO UPDATE SET
     {
         try
         {
-            TimeZoneInfo tz;
-            try { tz = TimeZoneInfo.FindSystemTimeZoneById("Turkey Standard Time"); }
-            catch { tz = TimeZoneInfo.FindSystemTimeZoneById("Europe/Istanbul"); }
-            var d = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Utc), tz);
+            var d = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Utc), TurkeyTz);
             return d.ToString("yyyy-MM-dd");
         }
         catch

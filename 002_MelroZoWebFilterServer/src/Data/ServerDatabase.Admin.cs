@@ -285,7 +285,7 @@ FROM iplog l LEFT JOIN computers c ON c.id = l.computer_id
                 ComputerId = r.GetInt64(1),
                 ComputerName = r.IsDBNull(2) ? null : r.GetString(2),
                 TimestampUtc = DateTime.SpecifyKind(ts, DateTimeKind.Utc),
-                TimeLocal = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(ts, DateTimeKind.Utc), TurkeyZone()).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+                TimeLocal = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(ts, DateTimeKind.Utc), TurkeyTz).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                 Action = action,
                 ActionTr = action.ToLowerInvariant() switch { "block" => "Engellendi", "allow" => "İzin verildi", _ => action },
                 MatchType = match,
@@ -319,11 +319,14 @@ FROM iplog l LEFT JOIN computers c ON c.id = l.computer_id
         utcIso = "";
         if (!DateTime.TryParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
             return false;
-        utcIso = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(d.AddDays(addDays), DateTimeKind.Unspecified), TurkeyZone()).ToString("o");
+        utcIso = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(d.AddDays(addDays), DateTimeKind.Unspecified), TurkeyTz).ToString("o");
         return true;
     }
 
-    private static TimeZoneInfo TurkeyZone()
+    /// <summary>Türkiye saat dilimi (Windows ve IANA adıyla), bulunamazsa yerel saat; bir kez aranır.</summary>
+    private static readonly TimeZoneInfo TurkeyTz = FindTurkeyZone();
+
+    private static TimeZoneInfo FindTurkeyZone()
     {
         try { return TimeZoneInfo.FindSystemTimeZoneById("Turkey Standard Time"); }
         catch

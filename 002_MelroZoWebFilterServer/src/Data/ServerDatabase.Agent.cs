@@ -66,13 +66,16 @@ public sealed partial class ServerDatabase
 
     public void SetBlocklistSocialMeta(string version, int count, DateTime updatedUtc)
     {
-        using var conn = Open();
-        var changed = Get(conn, "settings", "blocklist_social_version", "") != version;
-        Upsert(conn, "settings", "blocklist_social_version", version);
-        Upsert(conn, "settings", "blocklist_social_count", count.ToString());
-        Upsert(conn, "settings", "blocklist_social_updated_utc", updatedUtc.ToUniversalTime().ToString("o"));
+        bool changed;
+        using (var conn = Open())
+        {
+            changed = Get(conn, "settings", "blocklist_social_version", "") != version;
+            Upsert(conn, "settings", "blocklist_social_version", version);
+            Upsert(conn, "settings", "blocklist_social_count", count.ToString());
+            Upsert(conn, "settings", "blocklist_social_updated_utc", updatedUtc.ToUniversalTime().ToString("o"));
+        }
         if (changed)
-            Upsert(conn, "settings", "policy_version", (long.Parse(Get(conn, "settings", "policy_version", "1")) + 1).ToString());
+            BumpPolicyVersion();
     }
 
     /// <summary>server.json'daki listenIp/listenPort (Setup'ta seçilen) server_config'e alınır; tek kaynak server.json'dır.</summary>

@@ -56,16 +56,17 @@ CREATE TABLE IF NOT EXISTS mining_daily (
     public MiningDeskDto GetMiningDesk()
     {
         using var conn = Open();
+        var sw = ReadMiningSwitches(conn);
         var desk = new MiningDeskDto
         {
             Coins = ReadMiningCoins(conn),
             Errors = new List<MiningErrorDto>(),
-            Enabled = Get(conn, "settings", "mining_enabled", "0") == "1",
-            MouseHoldSeconds = int.Parse(Get(conn, "settings", "mining_mouse_hold_seconds", "5")),
-            RecheckSeconds = int.Parse(Get(conn, "settings", "mining_recheck_seconds", "300")),
-            PanCafe = Get(conn, "settings", "mining_pancafe", "0") == "1",
-            EveryCafe = Get(conn, "settings", "mining_everycafe", "0") == "1",
-            LockMonitorOff = Get(conn, "settings", "mining_lock_monitor_off", "0") == "1",
+            Enabled = sw.Enabled,
+            MouseHoldSeconds = sw.MouseHold,
+            RecheckSeconds = sw.Recheck,
+            PanCafe = sw.PanCafe,
+            EveryCafe = sw.EveryCafe,
+            LockMonitorOff = sw.LockMonitorOff,
         };
 
         using (var cmd = conn.CreateCommand())
@@ -135,6 +136,15 @@ ORDER BY c.display_name";
         }
         return desk;
     }
+
+    /// <summary>Kazım anahtarları (settings mining_*); masa ekranı ve masa emri aynı değerleri okur.</summary>
+    private static (bool Enabled, int MouseHold, int Recheck, bool PanCafe, bool EveryCafe, bool LockMonitorOff) ReadMiningSwitches(SqliteConnection conn) =>
+        (Get(conn, "settings", "mining_enabled", "0") == "1",
+         int.Parse(Get(conn, "settings", "mining_mouse_hold_seconds", "5")),
+         int.Parse(Get(conn, "settings", "mining_recheck_seconds", "300")),
+         Get(conn, "settings", "mining_pancafe", "0") == "1",
+         Get(conn, "settings", "mining_everycafe", "0") == "1",
+         Get(conn, "settings", "mining_lock_monitor_off", "0") == "1");
 
     private static List<MiningCoinDto> ReadMiningCoins(SqliteConnection conn)
     {
@@ -334,16 +344,17 @@ UPDATE mining_pcs SET power_watts=$pw, core_mhz=$core, mem_mhz=$mem, extra_args=
     {
         if (!ValidateAgent(computerId, token)) return new MiningOrderDto { Ok = false };
         using var conn = Open();
+        var sw = ReadMiningSwitches(conn);
         var order = new MiningOrderDto
         {
             Ok = true,
-            MouseHoldSeconds = int.Parse(Get(conn, "settings", "mining_mouse_hold_seconds", "5")),
-            RecheckSeconds = int.Parse(Get(conn, "settings", "mining_recheck_seconds", "300")),
-            PanCafe = Get(conn, "settings", "mining_pancafe", "0") == "1",
-            EveryCafe = Get(conn, "settings", "mining_everycafe", "0") == "1",
-            LockMonitorOff = Get(conn, "settings", "mining_lock_monitor_off", "0") == "1",
+            MouseHoldSeconds = sw.MouseHold,
+            RecheckSeconds = sw.Recheck,
+            PanCafe = sw.PanCafe,
+            EveryCafe = sw.EveryCafe,
+            LockMonitorOff = sw.LockMonitorOff,
         };
-        var enabled = Get(conn, "settings", "mining_enabled", "0") == "1";
+        var enabled = sw.Enabled;
         using var cmd = conn.CreateCommand();
         cmd.CommandText = @"SELECT c.display_name, p.state, k.name, k.algorithm, k.pool, k.wallet, p.miner_id,
        p.fan_mode, p.fan_percent, p.power_watts, p.core_mhz, p.mem_mhz, p.extra_args
