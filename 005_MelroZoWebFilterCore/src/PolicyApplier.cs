@@ -37,6 +37,7 @@ public static class PolicyApplier
             .Concat(VpnAppPresets.Roblox)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
+        var keywords = policy.Keywords ?? [];
 
         // Politika uygulanırken VPN rezidüvlerini kapat
         try { VpnDpiState.ForceOff(); } catch { /* sessiz */ }
@@ -57,7 +58,7 @@ public static class PolicyApplier
             db.ReplaceAllSites(true, allowedDomains);
             db.ReplaceAllSites(false, blockedDomains);
             db.ReplaceAllKeywords(
-                (policy.Keywords ?? []).Select(k => new FilterDatabase.KeywordDtoLike(k.Keyword, k.Weight)));
+                keywords.Select(k => new FilterDatabase.KeywordDtoLike(k.Keyword, k.Weight)));
             db.SaveSettings(new AppSettings
             {
                 KeywordThreshold = threshold,
@@ -73,7 +74,7 @@ public static class PolicyApplier
             });
             HostsFileBlocker.Apply(blockedDomains, policy.EngineEnabled, forceSafeSearch);
             DohHardening.Apply();
-            BrowserUrlKeywordPolicy.Apply((policy.Keywords ?? []).Select(k => (k.Keyword, k.Weight)), engineOn, false);
+            BrowserUrlKeywordPolicy.Apply(keywords.Select(k => (k.Keyword, k.Weight)), engineOn, false);
             ApplyFamilyFilter(policy);
             ApplyBrowserExtension(policy, extensionServerUrl);
             ApplyDnsLockConfig(policy);
@@ -86,7 +87,7 @@ public static class PolicyApplier
         {
             AllowedDomains = allowedDomains,
             BlockedDomains = blockedDomains,
-            Keywords = (policy.Keywords ?? []).Select(k => (k.Keyword, k.Weight)).ToList(),
+            Keywords = keywords.Select(k => (k.Keyword, k.Weight)).ToList(),
             BlockedIps = new HashSet<string>(StringComparer.OrdinalIgnoreCase),
             Settings = new AppSettingsSnapshot
             {
@@ -102,7 +103,7 @@ public static class PolicyApplier
         });
         HostsFileBlocker.Apply(blockedDomains, policy.EngineEnabled, forceSafeSearch);
         DohHardening.Apply();
-        BrowserUrlKeywordPolicy.Apply((policy.Keywords ?? []).Select(k => (k.Keyword, k.Weight)), engineOn, false);
+        BrowserUrlKeywordPolicy.Apply(keywords.Select(k => (k.Keyword, k.Weight)), engineOn, false);
         ApplyFamilyFilter(policy);
         ApplyBrowserExtension(policy, extensionServerUrl);
         ApplyDnsLockConfig(policy);
