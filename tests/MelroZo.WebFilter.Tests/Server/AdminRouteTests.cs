@@ -6,6 +6,8 @@ using MelroZo.WebFilter.Contracts;
 using MelroZo.WebFilter.Core.Data;
 using MelroZo.WebFilter.Server.Data;
 using MelroZo.WebFilter.Server.Services;
+using MelroZo.WebFilter.Core.Blocklists;
+using MelroZo.WebFilter.Stubs.Blocklists;
 using MelroZo.WebFilter.Stubs.OyunMenu;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -292,6 +294,36 @@ public sealed class BlocklistRefreshTests(AdminServer server) : IClassFixture<Ad
         await server.Api.SaveSettingsAsync(s);
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => server.Api.RefreshBlocklistAsync());
         Assert.Contains("indirilemedi", ex.Message);
+    }
+}
+
+/// <summary>The pack job end to end: the server's own download reaches the sbc.io stand-in as its proxy (the https sources fail first, about 30 s).</summary>
+public sealed class BlocklistPackDownloadTests
+{
+    [Fact]
+    public async Task Refresh_with_the_adult_pack_on_publishes_the_served_list()
+    {
+        var dir = Directory.CreateTempSubdirectory("melrozo-lists-").FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "porn-only"));
+        var domains = Enumerable.Range(1, 120).Select(i => $"site{i}.example").ToList();
+        File.WriteAllLines(Path.Combine(dir, "porn-only", "hosts"), ["# porn-only", "bu satir gecersiz", .. domains.Select(d => "0.0.0.0 " + d)]);
+        await using var lists = BlocklistsStub.Build(["--urls", "http://127.0.0.1:0", "--dir", dir]);
+        await lists.StartAsync();
+        using var f = new ServerFactory { Proxy = lists.Urls.First() };
+        var c = f.CreateClient();
+        var pc = await f.RegisterAsync(c, "aa-bb-cc-00-00-10", "g10");
+        var s = (await c.GetFromJsonAsync<SettingsDto>("/api/v1/settings"))!;
+        s.BlocklistSocialEnabled = true;
+        (await c.PutAsJsonAsync("/api/v1/settings", s)).EnsureSuccessStatusCode();
+
+        var resp = await c.PostAsync("/api/v1/blocklists/social/refresh", null);
+        var body = await resp.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>();
+
+        Assert.True(resp.IsSuccessStatusCode, body.ToString());
+        Assert.Equal(120, body.GetProperty("count").GetInt32());
+        var policy = await c.GetFromJsonAsync<PolicyDto>($"/api/v1/policy?computerId={pc.ComputerId}&token={pc.AgentToken}");
+        Assert.Equal(HostsBlocklistParser.ComputeVersion(domains), policy!.BlocklistSocialVersion);
+        Assert.Equal(domains.Order(StringComparer.Ordinal), (await c.GetStringAsync("/api/v1/blocklists/social")).Split('\n', StringSplitOptions.RemoveEmptyEntries));
     }
 }
 

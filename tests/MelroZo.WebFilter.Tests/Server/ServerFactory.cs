@@ -15,10 +15,12 @@ public sealed class ServerFactory : WebApplicationFactory<Program>
 
     public ServerDatabase Db => Services.GetRequiredService<ServerDatabase>();
 
-    // Outside servers (GitHub, blocklist mirrors, pools) are sent to a closed loopback port; loopback itself goes direct.
+    /// <summary>Proxy for outside servers (GitHub, blocklist mirrors, pools): by default a closed loopback port; loopback itself goes direct.</summary>
+    public string Proxy { get; init; } = "http://127.0.0.1:9";
+
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("DataDir", DataDir)
         .ConfigureServices(s => s.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() =>
-            new HttpClientHandler { Proxy = new WebProxy("http://127.0.0.1:9", BypassOnLocal: true), UseProxy = true })));
+            new HttpClientHandler { Proxy = new WebProxy(Proxy, BypassOnLocal: true), UseProxy = true })));
 
     public async Task<RegisterResponse> RegisterAsync(HttpClient client, string mac, string guid)
     {
