@@ -54,7 +54,6 @@ public static class MiningCoinCatalog
     public static IReadOnlyList<MiningCoinChoice> Pools { get; } =
     [
         new() { Name = "Kryptex EU", Algorithm = "pearlhash", Pool = "prl-eu.kryptex.network:7048" },
-        new() { Name = "Kryptex EU SSL", Algorithm = "pearlhash", Pool = "stratum+ssl://prl-eu.kryptex.network:8048" },
         new() { Name = "PearlHash", Algorithm = "pearlhash", Pool = "pool.pearlhash.xyz:9000" },
     ];
 }

@@ -46,8 +46,8 @@ internal static class Program
 
         var serverDir = SetupEngine.ServerDirUnder(root);
         var adminDir = SetupEngine.AdminDirUnder(root);
-        var prevBin = SetupEngine.TryReadJsonObject(Path.Combine(serverDir, "server.json"));
-        var port = int.TryParse(Arg(args, 2) ?? Ask("Port", (SetupEngine.TryGetInt(prevBin, "listenPort") ?? 33333).ToString()), out var p) ? p : 33333;
+        var previous = SetupEngine.ReadServerListenConfig(serverDir);
+        var port = int.TryParse(Arg(args, 2) ?? Ask("Port", (SetupEngine.TryGetInt(previous, "listenPort") ?? 33333).ToString()), out var p) ? p : 33333;
         var ethernetIp = SetupEngine.DetectLanIp();
 
         Step("Çalışan Server / Admin kapatılıyor...");
@@ -58,7 +58,7 @@ internal static class Program
         SetupEngine.SaveServerInstallRoot(root);
         SetupEngine.PrepareSqliteDataDir(SetupEngine.ServerDataDir);
 
-        port = SetupEngine.WriteServerListenConfig(serverDir, port, ethernetIp!, prevBin);
+        port = SetupEngine.WriteServerListenConfig(serverDir, port, ethernetIp!, previous);
         SetupEngine.WriteAdminConnectionConfig(ethernetIp!, port, preserveExisting: update);
         Step($"Güvenlik duvarı: TCP {port}");
         SetupEngine.EnsureFirewall(port);
@@ -76,7 +76,7 @@ internal static class Program
     {
         Step(SetupEngine.CafeDataPreserveSummary(false));
         string? serverUrl = null;
-        if (SetupEngine.HasExistingClientConfig())
+        if (Arg(args, 1) is null && SetupEngine.HasExistingClientConfig())
         {
             foreach (var path in new[] { SetupEngine.ClientDataDir, SetupEngine.ClientDir })
             {

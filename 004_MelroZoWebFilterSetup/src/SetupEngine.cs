@@ -715,6 +715,10 @@ internal static class SetupEngine
         return null;
     }
 
+    /// <summary>Sunucunun okudugu server.json (veri klasoru; Admin'in kaydettigi); yoksa program klasorundeki kopya.</summary>
+    public static Dictionary<string, JsonElement>? ReadServerListenConfig(string serverBinDir) =>
+        TryReadJsonObject(Path.Combine(ServerDataDir, "server.json")) ?? TryReadJsonObject(Path.Combine(serverBinDir, "server.json"));
+
     public static int WriteServerListenConfig(string serverBinDir, int uiPort, string ethernetIp,
         Dictionary<string, JsonElement>? previousBinConfig)
     {

@@ -38,7 +38,7 @@ public class SetupTests
         Restoring([data], () =>
         {
             File.WriteAllText(Path.Combine(bin, "server.json"), """{"listenIp":"10.0.0.9","listenPort":4444,"hashrateApiKey":"k1"}""");
-            var prev = SetupEngine.TryReadJsonObject(Path.Combine(bin, "server.json"));
+            var prev = SetupEngine.ReadServerListenConfig(bin);
 
             Assert.Equal(33333, SetupEngine.WriteServerListenConfig(bin, 0, "192.168.0.2", prev));
             foreach (var path in new[] { Path.Combine(bin, "server.json"), data })
@@ -53,6 +53,12 @@ public class SetupTests
             Assert.Equal(4444, SetupEngine.WriteServerListenConfig(bin, 4444, "192.168.0.2", null));
             Assert.Equal("0.0.0.0", Read(data, "listenIp"));
             Assert.Equal("k1", Read(data, "hashrateApiKey"));
+
+            // The Admin saved another address into the copy the server reads: an update starts from it.
+            File.WriteAllText(data, """{"listenIp":"192.168.1.10","listenPort":50000,"hashrateApiKey":"k1"}""");
+            prev = SetupEngine.ReadServerListenConfig(bin);
+            Assert.Equal(50000, SetupEngine.WriteServerListenConfig(bin, SetupEngine.TryGetInt(prev, "listenPort") ?? 0, "192.168.0.2", prev));
+            Assert.All(new[] { Path.Combine(bin, "server.json"), data }, path => Assert.Equal(("192.168.1.10", "k1"), (Read(path, "listenIp"), Read(path, "hashrateApiKey"))));
         });
         Directory.Delete(bin, true);
     }
@@ -84,6 +90,19 @@ public class SetupTests
             Assert.All(files, f => Assert.Equal("http://127.0.0.1:33333", Read(f, "serverUrl")));
             Assert.True(SetupEngine.HasExistingClientConfig());
             Assert.StartsWith("Korunan:", SetupEngine.CafeDataPreserveSummary(false));
+
+            // Setup's client flow up to its first Windows-only step: an address on the command line wins, else client.json's.
+            string Run(params string[] args)
+            {
+                var output = new StringWriter();
+                var stdout = Console.Out;
+                Console.SetOut(output);
+                try { Assert.Equal(1, typeof(SetupEngine).Assembly.EntryPoint!.Invoke(null, [args])); }
+                finally { Console.SetOut(stdout); }
+                return output.ToString();
+            }
+            Assert.Contains("Sunucu: http://127.0.0.2:4444", Run("client", "127.0.0.2", "4444"));
+            Assert.Contains("Sunucu: http://127.0.0.1:33333", Run("client"));
         });
     }
 

@@ -269,7 +269,7 @@ public sealed partial class ServerDatabase
     {
         cmd.CommandText = """
 SELECT l.id, COALESCE(l.computer_id,0), c.display_name, l.ts, l.action, l.match_type,
-       COALESCE(l.mac_address, c.mac_address), l.local_ip, l.exit_ip, l.exit_ip_v6, l.url, l.domain,
+       COALESCE(l.mac_address, c.mac_address), l.local_ip, l.exit_ip, COALESCE(l.exit_ip_v6, c.exit_ip_v6), l.url, l.domain,
        l.remote_ip, l.remote_port, l.protocol, l.reason
 FROM iplog l LEFT JOIN computers c ON c.id = l.computer_id
 """ + "\n" + tail;

@@ -167,7 +167,9 @@ public sealed class AdminRouteTests(AdminServer server) : IClassFixture<AdminSer
     [Fact]
     public async Task Logs_are_filtered_exported_once_and_cleared()
     {
-        var id = server.Register("pc3");
+        var reg = server.Enrol("pc3");
+        var id = reg.ComputerId;
+        Db.Heartbeat(new HeartbeatRequest { ComputerId = id, AgentToken = reg.AgentToken, ExitIpV6 = "2001:db8::5" }, "10.0.0.5");
         Db.InsertIpLogs(id,
         [
             new IpLogEntry { Timestamp = DateTime.UtcNow, LocalIp = "10.0.0.5", RemoteIp = "1.2.3.4", RemotePort = 443, Protocol = "TCP", Action = "block", Domain = "kotu.com", MatchType = "site" },
@@ -176,14 +178,14 @@ public sealed class AdminRouteTests(AdminServer server) : IClassFixture<AdminSer
         var trToday = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, "Europe/Istanbul").Date;
 
         var today = Assert.Single(await Api.GetLogsAsync(id, trToday, trToday));
-        Assert.Equal(("kotu.com", "Engellendi", "Yasaklı site", "MASA-pc3"), (today.Domain, today.ActionTr, today.MatchTypeTr, today.ComputerName));
+        Assert.Equal(("kotu.com", "Engellendi", "Yasaklı site", "MASA-pc3", "2001:db8::5"), (today.Domain, today.ActionTr, today.MatchTypeTr, today.ComputerName, today.ExitIpV6));
         Assert.Equal(2, (await Api.GetLogsAsync(id)).Count);
         Assert.Single(await Api.GetLogsAsync(id, limit: 1));
 
         var path = await Api.ExportLogsAsync();
         var csv = File.ReadAllLines(path!);
         Assert.Equal(3, csv.Length);
-        Assert.Contains(csv, l => l.Contains("iyi.com") && l.Contains("İzin verildi"));
+        Assert.Contains(csv, l => l.Contains("iyi.com") && l.Contains("İzin verildi") && l.Contains("2001:db8::5"));
         Assert.True(File.Exists(Path.ChangeExtension(path, ".txt")));
         Assert.Contains("(yeni kayit yok)", await Api.ExportLogsAsync());
 
