@@ -86,7 +86,7 @@ public sealed class RemoteUpdateManifest
     public static string NormalizeVersion(string? raw)
     {
         var s = (raw ?? "").Trim().TrimStart('v', 'V');
-        var m = Regex.Match(s, @"^\d+(\.\d+){1,3}");
+        var m = Regex.Match(s, @"^\d+(\.\d+){0,3}");
         return m.Success ? m.Value : "";
     }
 

@@ -631,7 +631,7 @@ internal static class SetupEngine
 
     public static int RunExit(string file, string args)
     {
-        var p = Process.Start(new ProcessStartInfo
+        using var p = Process.Start(new ProcessStartInfo
         {
             FileName = file,
             Arguments = args,
@@ -768,7 +768,7 @@ internal static class SetupEngine
         var s = url.Trim();
         if (!Uri.TryCreate(s, UriKind.Absolute, out var uri))
             return (null, null);
-        return (uri.Host, uri.IsDefaultPort ? 80 : uri.Port);
+        return (uri.Host, uri.Port);
     }
 
     public static string CafeDataPreserveSummary(bool serverSide)
