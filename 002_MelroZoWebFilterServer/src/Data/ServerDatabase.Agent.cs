@@ -60,8 +60,12 @@ public sealed partial class ServerDatabase
         return fallback ?? "127.0.0.1";
     }
 
-    /// <summary>İstemci şifresi: tuzsuz SHA-256 (hex). settings.client_password_hash bu biçimde saklanır.</summary>
+    /// <summary>İstemci şifresi: rastgele tuzla PBKDF2 (HashPasswordPbkdf2). settings.client_password_hash bu biçimde saklanır.</summary>
     private static string HashPassword(string password) =>
+        HashPasswordPbkdf2(password, Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)));
+
+    /// <summary>Eski biçim: tuzsuz SHA-256 (hex); yalnız eski kayıtları doğrulamak için.</summary>
+    private static string LegacyHashPassword(string password) =>
         Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(password)));
 
     public void SetBlocklistSocialMeta(string version, int count, DateTime updatedUtc)
@@ -97,7 +101,7 @@ public sealed partial class ServerDatabase
         }
     }
 
-    /// <summary>Admin'den kaydedilen adresi server.json'a yazar; diğer anahtarlar (hashrateApiKey, ethernetIp) korunur.</summary>
+    /// <summary>Admin'den kaydedilen adresi server.json'a yazar; diğer anahtarlar (hashrateApiKey, ethernetIp) korunur. Yazılamazsa hata fırlatır.</summary>
     private void WriteServerJson(string listenIp, int listenPort)
     {
         try
@@ -107,8 +111,9 @@ public sealed partial class ServerDatabase
             node["listenPort"] = listenPort;
             File.WriteAllText(ServerJsonPath, node.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         }
-        catch
+        catch (Exception ex)
         {
+            throw new IOException("server.json yazılamadı: " + ex.Message, ex);
         }
     }
 

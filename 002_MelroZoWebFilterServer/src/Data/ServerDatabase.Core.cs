@@ -76,7 +76,7 @@ public sealed partial class ServerDatabase
             cmd.Parameters.AddWithValue("$os", (object?)req.OsVersion ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$av", (object?)req.AgentVersion ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$ts", DateTime.UtcNow.ToString("o"));
-            cmd.Parameters.AddWithValue("$n", dn);
+            cmd.Parameters.AddWithValue("$n", string.IsNullOrWhiteSpace(req.DisplayName) && !string.IsNullOrWhiteSpace(existingName) ? existingName : dn);
             cmd.Parameters.AddWithValue("$id", computerId);
             cmd.ExecuteNonQuery();
             SoftRemoveDuplicateComputers(conn, computerId, mac, host, ip);
@@ -264,9 +264,9 @@ public sealed partial class ServerDatabase
         var deltaDown = totalDown >= downBase ? totalDown - downBase : totalDown;
         if (deltaUp == 0 && deltaDown == 0 && (req.UploadBps > 0 || req.DownloadBps > 0))
         {
-            // Sayaçlar artmadı ama anlık hız pozitif: 3 saniyelik tahmini byte artışı ekle.
-            deltaUp = Math.Max(0L, req.UploadBps) * 3L;
-            deltaDown = Math.Max(0L, req.DownloadBps) * 3L;
+            // Sayaçlar artmadı ama anlık hız pozitif: bir heartbeat aralığı (1 sn) kadar tahmini byte artışı ekle.
+            deltaUp = Math.Max(0L, req.UploadBps);
+            deltaDown = Math.Max(0L, req.DownloadBps);
         }
         if (deltaUp > 0 || deltaDown > 0)
             AddUsageDelta(conn, req.ComputerId, deltaUp, deltaDown);

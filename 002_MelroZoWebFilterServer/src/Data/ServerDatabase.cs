@@ -489,7 +489,7 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
     {
         using var conn = Open();
         var salt = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
-        var key = HashPassword(password, salt);
+        var key = HashPasswordPbkdf2(password, salt);
         Upsert(conn, "server_config", "admin_password_salt", salt);
         Upsert(conn, "server_config", "admin_password_hash", key);
     }
@@ -501,7 +501,10 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
         var salt = Get(conn, "server_config", "admin_password_salt", "");
         var hash = Get(conn, "server_config", "admin_password_hash", "");
         if (string.IsNullOrEmpty(salt) || string.IsNullOrEmpty(hash)) return false;
-        return string.Equals(hash, HashPassword(password, salt), StringComparison.OrdinalIgnoreCase);
+        if (IsPbkdf2Hash(hash)) return VerifyPbkdf2(hash, password);
+        if (!string.Equals(hash, HashPassword(password, salt), StringComparison.OrdinalIgnoreCase)) return false;
+        SetAdminPassword(password); // eski tek SHA-256 kaydı PBKDF2 biçimine yükseltilir
+        return true;
     }
 
     public bool VerifyClientPassword(string password)
@@ -510,7 +513,10 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
         using var conn = Open();
         var stored = Get(conn, "settings", "client_password_hash", "");
         if (string.IsNullOrEmpty(stored)) return false;
-        return string.Equals(stored, HashPassword(password), StringComparison.OrdinalIgnoreCase);
+        if (IsPbkdf2Hash(stored)) return VerifyPbkdf2(stored, password);
+        if (!string.Equals(stored, LegacyHashPassword(password), StringComparison.OrdinalIgnoreCase)) return false;
+        Upsert(conn, "settings", "client_password_hash", HashPassword(password)); // eski tuzsuz kayıt yükseltilir
+        return true;
     }
 
     public bool HasClientPassword()
@@ -519,6 +525,23 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
         return !string.IsNullOrEmpty(Get(conn, "settings", "client_password_hash", ""));
     }
 
+    private const string Pbkdf2Prefix = "PBKDF2-SHA256$600000$";
+
+    private static bool IsPbkdf2Hash(string stored) => stored.StartsWith(Pbkdf2Prefix, StringComparison.Ordinal);
+
+    /// <summary>PBKDF2-SHA256, 600.000 tur: "PBKDF2-SHA256$600000$&lt;tuz&gt;$&lt;hex&gt;".</summary>
+    private static string HashPasswordPbkdf2(string password, string salt) =>
+        Pbkdf2Prefix + salt + "$" + Convert.ToHexString(System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(
+            password, System.Text.Encoding.UTF8.GetBytes(salt), 600_000, System.Security.Cryptography.HashAlgorithmName.SHA256, 32));
+
+    private static bool VerifyPbkdf2(string stored, string password)
+    {
+        var salt = stored[Pbkdf2Prefix.Length..stored.LastIndexOf('$')];
+        return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
+            System.Text.Encoding.ASCII.GetBytes(stored), System.Text.Encoding.ASCII.GetBytes(HashPasswordPbkdf2(password, salt)));
+    }
+
+    /// <summary>Eski biçim (tek tuzlu SHA-256); yalnız eski kayıtları doğrulamak için.</summary>
     private static string HashPassword(string password, string salt)
     {
         var bytes = System.Security.Cryptography.SHA256.HashData(
@@ -597,9 +620,11 @@ WHERE id=$id AND COALESCE(pending_command,'')!='uninstall'";
     public long BumpPolicyVersion()
     {
         using var conn = Open();
+        using var tx = conn.BeginTransaction();
         var cur = long.Parse(Get(conn, "settings", "policy_version", "1"));
         var next = cur + 1;
         Upsert(conn, "settings", "policy_version", next.ToString());
+        tx.Commit();
         return next;
     }
 

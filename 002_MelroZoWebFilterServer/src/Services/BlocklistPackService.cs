@@ -221,7 +221,7 @@ public sealed class BlocklistPackService
                     }
                     return set;
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     throw;
                 }

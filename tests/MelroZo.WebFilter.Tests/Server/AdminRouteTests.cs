@@ -327,6 +327,39 @@ public sealed class BlocklistPackDownloadTests
         Assert.Equal(HostsBlocklistParser.ComputeVersion(domains), policy!.BlocklistSocialVersion);
         Assert.Equal(domains.Order(StringComparer.Ordinal), (await c.GetStringAsync("/api/v1/blocklists/social")).Split('\n', StringSplitOptions.RemoveEmptyEntries));
     }
+
+    [Fact]
+    public async Task A_source_timing_out_is_retried_and_the_fallback_url_is_used()
+    {
+        var db = new ServerDatabase(Path.Combine(Directory.CreateTempSubdirectory("melrozo-pack-").FullName, "server.db"));
+        var s = db.GetSettings();
+        s.BlocklistSocialEnabled = true;
+        db.SaveSettings(s);
+        var hosts = string.Join("\n", Enumerable.Range(1, 120).Select(i => $"0.0.0.0 site{i}.example"));
+        var calls = 0;
+        using var http = new HttpClient(new StubHandler(async (req, ct) =>
+        {
+            if (Interlocked.Increment(ref calls) == 1) await Task.Delay(Timeout.Infinite, ct);
+            return req.RequestUri!.Host == "sbc.io"
+                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(hosts) }
+                : new HttpResponseMessage(HttpStatusCode.NotFound);
+        })) { Timeout = TimeSpan.FromMilliseconds(300) };
+        var packs = new BlocklistPackService(db, new OneClientFactory(http), NullLogger<BlocklistPackService>.Instance);
+
+        Assert.True(await packs.DownloadAndPublishAsync(CancellationToken.None));
+        Assert.Equal(120, db.GetSettings().BlocklistSocialCount);
+        Directory.Delete(db.DataDir, true);
+    }
+
+    private sealed class StubHandler(Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> send) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => send(request, ct);
+    }
+
+    private sealed class OneClientFactory(HttpClient client) : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => client;
+    }
 }
 
 public sealed class IpLogExportWorkerTests

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using MelroZo.WebFilter.Contracts;
 using MelroZo.WebFilter.Core.Data;
+using MelroZo.WebFilter.Server.Data;
 using MelroZo.WebFilter.Server.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -38,6 +39,62 @@ public class ServerAgentTests : IClassFixture<ServerFactory>
         Assert.Equal(a.AgentToken, again.AgentToken);
         Assert.NotEqual(a.ComputerId, other.ComputerId);
         Assert.Equal("10:20:30:40:50:60", _f.Db.GetComputer(a.ComputerId)!.MacAddress);
+    }
+
+    [Fact]
+    public async Task Register_again_without_a_name_keeps_the_name_the_admin_gave()
+    {
+        var pc = await _f.RegisterAsync(_c, "60-20-30-40-50-60", "guid-name");
+        _f.Db.UpdateComputer(pc.ComputerId, new UpdateComputerRequest { DisplayName = "Kasa yanı" });
+        var again = await _f.RegisterAsync(_c, "60-20-30-40-50-60", "guid-name");
+        Assert.Equal(("Kasa yanı", "Kasa yanı"), (again.DisplayName, _f.Db.GetComputer(pc.ComputerId)!.DisplayName));
+    }
+
+    [Fact]
+    public void Passwords_are_stored_salted_and_stretched_and_old_hashes_still_verify()
+    {
+        var db = new ServerDatabase(Path.Combine(Directory.CreateTempSubdirectory("melrozo-pw-").FullName, "server.db"));
+        string Read(string table, string key)
+        {
+            using var conn = db.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = $"SELECT value FROM {table} WHERE key=$k";
+            cmd.Parameters.AddWithValue("$k", key);
+            return (string)cmd.ExecuteScalar()!;
+        }
+        void Write(string table, string key, string value)
+        {
+            using var conn = db.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = $"UPDATE {table} SET value=$v WHERE key=$k";
+            cmd.Parameters.AddWithValue("$k", key);
+            cmd.Parameters.AddWithValue("$v", value);
+            cmd.ExecuteNonQuery();
+        }
+        static string Sha256(string text) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text)));
+
+        db.SetAdminPassword("yonetici-1");
+        var salt = Read("server_config", "admin_password_salt");
+        Assert.NotEqual(Sha256(salt + ":yonetici-1"), Read("server_config", "admin_password_hash"), StringComparer.OrdinalIgnoreCase);
+        Assert.True(db.VerifyAdminPassword("yonetici-1") && !db.VerifyAdminPassword("yonetici-2"));
+        Write("server_config", "admin_password_hash", Sha256(salt + ":eski-sifre"));
+        Assert.True(db.VerifyAdminPassword("eski-sifre"));
+        Assert.NotEqual(Sha256(Read("server_config", "admin_password_salt") + ":eski-sifre"), Read("server_config", "admin_password_hash"), StringComparer.OrdinalIgnoreCase);
+        Assert.True(db.VerifyAdminPassword("eski-sifre") && !db.VerifyAdminPassword("yonetici-1"));
+
+        var s = db.GetSettings();
+        s.ClientPassword = "masa-1234";
+        db.SaveSettings(s);
+        var first = Read("settings", "client_password_hash");
+        db.SaveSettings(s);
+        Assert.NotEqual(first, Read("settings", "client_password_hash"));
+        Assert.NotEqual(Sha256("masa-1234"), first, StringComparer.OrdinalIgnoreCase);
+        Assert.True(db.VerifyClientPassword("masa-1234") && !db.VerifyClientPassword("masa-12345"));
+        Write("settings", "client_password_hash", Sha256("eski-masa"));
+        Assert.True(db.VerifyClientPassword("eski-masa"));
+        Assert.NotEqual(Sha256("eski-masa"), Read("settings", "client_password_hash"), StringComparer.OrdinalIgnoreCase);
+        Assert.True(db.VerifyClientPassword("eski-masa") && !db.VerifyClientPassword("masa-1234"));
+        Directory.Delete(db.DataDir, true);
     }
 
     [Fact]
