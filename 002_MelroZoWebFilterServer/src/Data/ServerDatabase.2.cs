@@ -114,7 +114,7 @@ WHERE id=$id";
 
         using var up = conn.CreateCommand();
         up.CommandText = @"INSERT INTO temperature_daily(computer_id, day, max_cpu, max_gpu, max_vram, max_mb, avg_cpu, sample_count, minutes_warn, minutes_crit)
-VALUES ($id, $day, $cpu, $gpu, $vram, $mb, $cpu, 1, $w, $c)
+VALUES ($id, $day, $cpu, $gpu, $vram, $mb, $cpu, $cpu IS NOT NULL, $w, $c)
 ON CONFLICT(computer_id, day) DO UPDATE SET
   max_cpu = CASE
     WHEN excluded.max_cpu IS NOT NULL AND (max_cpu IS NULL OR excluded.max_cpu > max_cpu)
@@ -132,7 +132,7 @@ ON CONFLICT(computer_id, day) DO UPDATE SET
     WHEN excluded.avg_cpu IS NOT NULL THEN
       ((COALESCE(avg_cpu,0) * sample_count) + excluded.avg_cpu) / (sample_count + 1.0)
     ELSE avg_cpu END,
-  sample_count = sample_count + 1,
+  sample_count = sample_count + (excluded.avg_cpu IS NOT NULL),
   minutes_warn = minutes_warn + excluded.minutes_warn,
   minutes_crit = minutes_crit + excluded.minutes_crit";
         up.Parameters.AddWithValue("$id", computerId);

@@ -24,6 +24,7 @@ public static class ServerSelfUninstall
 
         var sb = new StringBuilder();
         sb.AppendLine("@echo off");
+        sb.AppendLine("chcp 65001 >nul"); // betik UTF-8 yazılır; Türkçe harfli yollar OEM kod sayfasında bozulmasın
         sb.AppendLine("timeout /t 4 /nobreak >nul");
         sb.AppendLine("taskkill /f /im MelroZo.WebFilter.Admin.exe >nul 2>&1");
         sb.AppendLine("taskkill /f /im MelroZo.WebFilter.Server.exe >nul 2>&1");
