@@ -15,6 +15,7 @@ public static class NicTrafficMeter
     private const double EmaAlpha = 0.7;  // 0.7*current + 0.3*prev
 
     private static uint _ifIndex;
+    private static uint _prevIndex;  // _prevIn/_prevOut hangi arayüzün sayaçları
     private static ulong _prevIn;
     private static ulong _prevOut;
     private static bool _havePrev;
@@ -147,13 +148,13 @@ public static class NicTrafficMeter
 
     private static void SampleOnce()
     {
-        if (!TryReadDefaultRouteCounters(out var idx, out var inU, out var outU))
-            return;
         lock (Gate)
         {
-            if (_ifIndex != idx)
+            if (!TryReadDefaultRouteCounters(out var idx, out var inU, out var outU))
+                return;
+            if (_prevIndex != idx)
             {
-                _ifIndex = idx;
+                _ifIndex = _prevIndex = idx;
                 _prevIn = inU;
                 _prevOut = outU;
                 _havePrev = true;

@@ -91,17 +91,27 @@ public static class BrowserUrlKeywordPolicy
                     if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) continue;
                     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
 
-                    object policies = usePac
-                        ? new Dictionary<string, object>
+                    // Aile filtresinin yazdığı politikalar (DoH, gizli gezinti, güvenli gezinti) korunur; yalnız Proxy değişir.
+                    var policies = new Dictionary<string, object>();
+                    if (File.Exists(path))
+                    {
+                        try
                         {
-                            ["Proxy"] = new Dictionary<string, object>
-                            {
-                                ["Mode"] = "autoConfig",
-                                ["AutoConfigURL"] = PacUrl,
-                                ["Locked"] = true,
-                            },
+                            using var doc = JsonDocument.Parse(File.ReadAllText(path));
+                            if (doc.RootElement.TryGetProperty("policies", out var existing))
+                                policies = JsonSerializer.Deserialize<Dictionary<string, object>>(existing.GetRawText()) ?? policies;
                         }
-                        : new Dictionary<string, object>();
+                        catch { }
+                    }
+                    if (usePac)
+                        policies["Proxy"] = new Dictionary<string, object>
+                        {
+                            ["Mode"] = "autoConfig",
+                            ["AutoConfigURL"] = PacUrl,
+                            ["Locked"] = true,
+                        };
+                    else
+                        policies.Remove("Proxy");
 
                     var root = new Dictionary<string, object> { ["policies"] = policies };
                     File.WriteAllText(path, JsonSerializer.Serialize(root, new JsonSerializerOptions { WriteIndented = true }));

@@ -14,6 +14,7 @@ public static class HttpsContentInspector
 {
     public const int MaxScanBytes = 64 * 1024;
     private static readonly SemaphoreSlim MitmGate = new(4, 4);
+    private static readonly TimeSpan IdleCutoff = TimeSpan.FromMinutes(2);
 
     public static async Task HandleConnectAsync(NetworkStream clientStream, string host, int port,
         Func<string, X509Certificate2> getLeafCert, BlockPageContext ctx, CancellationToken ct)
@@ -83,11 +84,7 @@ public static class HttpsContentInspector
             }
         }
 
-        if (!await MitmGate.WaitAsync(0, ct).ConfigureAwait(false))
-        {
-            await BlindTunnelAsync(clientStream, host, port, ct).ConfigureAwait(false);
-            return;
-        }
+        await MitmGate.WaitAsync(ct).ConfigureAwait(false);
 
         var gateHeld = true;
 
@@ -395,9 +392,9 @@ public static class HttpsContentInspector
         var b = remote.GetStream();
 
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        linked.CancelAfter(TimeSpan.FromMinutes(2));
-        var t1 = CopyAsync(clientStream, b, linked.Token);
-        var t2 = CopyAsync(b, clientStream, linked.Token);
+        linked.CancelAfter(IdleCutoff);
+        var t1 = CopyAsync(clientStream, b, linked);
+        var t2 = CopyAsync(b, clientStream, linked);
         await Task.WhenAny(t1, t2).ConfigureAwait(false);
         linked.Cancel();
         try { await Task.WhenAll(t1, t2).ConfigureAwait(false); } catch { }
@@ -525,9 +522,7 @@ public static class HttpsContentInspector
             try { n = await stream.ReadAsync(buf.AsMemory(0, buf.Length), idle.Token).ConfigureAwait(false); }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested) { break; }
             if (n <= 0) break;
-            var take = (int)Math.Min(n, want - ms.Length);
-            ms.Write(buf, 0, take);
-            if (take < n) break;
+            ms.Write(buf, 0, n);
         }
         return ms.ToArray();
     }
@@ -536,7 +531,7 @@ public static class HttpsContentInspector
     {
         var (headers, headerText, bodyAlready) = await ReadHeadersAsync(stream, ct, idleMs).ConfigureAwait(false);
         if (headers.Length == 0) return Array.Empty<byte>();
-        if (!includeBody) return headers;
+        if (!includeBody) return bodyAlready.Length == 0 ? headers : [.. headers, .. bodyAlready];
 
         var contentLength = ParseContentLength(headerText);
         var isChunked = headerText.Contains("transfer-encoding: chunked", StringComparison.OrdinalIgnoreCase);
@@ -552,24 +547,26 @@ public static class HttpsContentInspector
     private static async Task PumpBothAsync(SslStream a, SslStream b, CancellationToken ct)
     {
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        linked.CancelAfter(TimeSpan.FromMinutes(2));
-        var t1 = CopyAsync(a, b, linked.Token);
-        var t2 = CopyAsync(b, a, linked.Token);
+        linked.CancelAfter(IdleCutoff);
+        var t1 = CopyAsync(a, b, linked);
+        var t2 = CopyAsync(b, a, linked);
         await Task.WhenAny(t1, t2).ConfigureAwait(false);
         linked.Cancel();
         try { await Task.WhenAll(t1, t2).ConfigureAwait(false); } catch { }
     }
 
-    private static async Task CopyAsync(Stream from, Stream to, CancellationToken ct)
+    // Her aktarımda süre yeniden başlar: tünel ancak iki dakika boşta kalınca kesilir.
+    private static async Task CopyAsync(Stream from, Stream to, CancellationTokenSource idle)
     {
         var buf = new byte[16384];
         try
         {
-            while (!ct.IsCancellationRequested)
+            while (!idle.IsCancellationRequested)
             {
-                int n = await from.ReadAsync(buf.AsMemory(0, buf.Length), ct).ConfigureAwait(false);
+                int n = await from.ReadAsync(buf.AsMemory(0, buf.Length), idle.Token).ConfigureAwait(false);
                 if (n <= 0) break;
-                await to.WriteAsync(buf.AsMemory(0, n), ct).ConfigureAwait(false);
+                await to.WriteAsync(buf.AsMemory(0, n), idle.Token).ConfigureAwait(false);
+                idle.CancelAfter(IdleCutoff);
             }
         }
         catch { }

@@ -273,7 +273,7 @@ public sealed class FilterEngine : IDisposable
 
         while (_delayed.TryDequeue(out var item))
         {
-            SendDelayed(item);
+            held.Add(item);
         }
         foreach (var left in held)
             SendDelayed(left);
@@ -296,12 +296,13 @@ public sealed class FilterEngine : IDisposable
             return false;
 
         long now = Environment.TickCount64;
-        for (int i = held.Count - 1; i >= 0; i--)
+        // In capture order, so packets of one flow that are due together keep their order.
+        for (int i = 0; i < held.Count; i++)
         {
             if (held[i].DueTick > now)
                 continue;
             SendDelayed(held[i]);
-            held.RemoveAt(i);
+            held.RemoveAt(i--);
             any = true;
         }
 
@@ -365,6 +366,7 @@ public sealed class FilterEngine : IDisposable
             try { if (!_cts.IsCancellationRequested) _cts.Cancel(); } catch { }
             try { _delayWake.Set(); } catch { }
 
+            // Receive side only: the workers still send held and last captured packets before the close.
             SafeShutdown(_networkHandle);
 
             Task[] waits = _tasks.ToArray();
@@ -379,7 +381,7 @@ public sealed class FilterEngine : IDisposable
     {
         if (handle == InvalidHandle)
             return;
-        try { WinDivertShutdown(handle, WinDivertShutdownMode.Both); } catch { }
+        try { WinDivertShutdown(handle, WinDivertShutdownMode.Recv); } catch { }
     }
 
     private static void SafeClose(ref IntPtr handle)

@@ -93,8 +93,8 @@ public sealed class InternetSpeedTap : IDisposable
                 continue;
             }
             if (n == 0) continue;
-            if ((buf[0] >> 4) != 6
-                || (PacketParser.TryClassify(buf.AsSpan(0, (int)n), addr.Outbound, out var c) && c.IsPublic))
+            // IPv4 too: the fallback filter also lets LAN traffic through.
+            if (PacketParser.TryClassify(buf.AsSpan(0, (int)n), addr.Outbound, out var c) && c.IsPublic)
             {
                 InternetRateMeter.Record(addr.Outbound, (int)n);
             }

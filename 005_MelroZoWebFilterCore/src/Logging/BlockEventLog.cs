@@ -235,7 +235,7 @@ public sealed class IpLogQueue : IDisposable
         {
             try
             {
-                batch.Clear();
+                // A batch whose insert failed stays and is tried again on the next pass.
                 while (batch.Count < BatchSize && _queue.TryDequeue(out var e))
                 {
                     batch.Add(e);
@@ -243,7 +243,10 @@ public sealed class IpLogQueue : IDisposable
                 }
 
                 if (batch.Count > 0)
+                {
                     _db.InsertIpLogs(batch);
+                    batch.Clear();
+                }
                 else
                     await Task.Delay(400, _cts.Token).ConfigureAwait(false);
             }
@@ -257,7 +260,6 @@ public sealed class IpLogQueue : IDisposable
             }
         }
 
-        batch.Clear();
         while (_queue.TryDequeue(out var e))
         {
             batch.Add(e);

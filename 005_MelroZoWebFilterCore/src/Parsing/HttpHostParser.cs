@@ -8,7 +8,7 @@ public static partial class HttpHostParser
     [GeneratedRegex(@"^(?:GET|POST|HEAD|PUT|DELETE|OPTIONS|PATCH)\s+(\S+)\s+HTTP/1\.[01]\r\n", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex RequestLineRegex();
 
-    [GeneratedRegex(@"Host:\s*([^\r\n]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^Host:\s*([^\r\n]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Multiline)]
     private static partial Regex HostRegex();
 
     public static bool TryGetHostAndPath(ReadOnlySpan<byte> payload, out string host, out string path, out string rawText)

@@ -47,5 +47,6 @@ public enum WinDivertParam
 /// <summary>WINDIVERT_SHUTDOWN_*.</summary>
 public enum WinDivertShutdownMode
 {
+    Recv = 1,
     Both = 3,
 }

@@ -79,6 +79,32 @@ public class BlocklistAndKeywordTests
     }
 
     [Fact]
+    public void FirefoxProxyPolicy_KeepsTheFamilyFilterPolicies()
+    {
+        // Program Files is empty here, so the Firefox folder is looked up under the working directory.
+        var firefox = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Mozilla Firefox");
+        Assert.False(Directory.Exists(firefox));
+        Directory.CreateDirectory(firefox);
+        try
+        {
+            var policies = Path.Combine(firefox, "distribution", "policies.json");
+            BrowserFamilyFilter.Apply(true);
+            BrowserUrlKeywordPolicy.Apply([("casino", 1)], engineEnabled: true);
+            var json = File.ReadAllText(policies);
+            Assert.Contains("\"DNSOverHTTPS\"", json);
+            Assert.Contains("\"DisablePrivateBrowsing\": true", json);
+            Assert.Contains("\"browser.safebrowsing.malware.enabled\"", json);
+            Assert.Contains("\"AutoConfigURL\": \"http://127.0.0.1:19580/melrozo.pac\"", json);
+
+            BrowserUrlKeywordPolicy.Apply([("casino", 1)], engineEnabled: false);
+            json = File.ReadAllText(policies);
+            Assert.Contains("\"DisablePrivateBrowsing\": true", json);
+            Assert.DoesNotContain("\"Proxy\"", json);
+        }
+        finally { Directory.Delete(firefox, true); }
+    }
+
+    [Fact]
     public void KeywordRules_EngineOffLeavesPacDirect()
     {
         KeywordBlockStore.SetHvciPassthroughProxy(false);

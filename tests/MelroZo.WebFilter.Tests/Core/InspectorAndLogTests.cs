@@ -61,6 +61,40 @@ public class InspectorAndLogTests
     }
 
     [Fact]
+    public async Task FifthConcurrentInspection_WaitsForAFreeSlotAndStillGetsTheBlockPage()
+    {
+        KeywordBlockStore.SetHvciPassthroughProxy(false);
+        KeywordBlockStore.Set([("casino", 1)], engineEnabled: true, httpsContentInspect: true);
+        PackBlocklistStore.Set(new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "blocked.test" });
+        var quiet = new List<NetworkStream>();
+        try
+        {
+            // Four inspections whose browsers have not started TLS yet hold all four slots.
+            for (var i = 0; i < 4; i++)
+                quiet.Add((await ConnectAsync("www.blocked.test", 443, new BlockPageContext())).Client);
+
+            var connect = ConnectAsync("www.blocked.test", 443, new BlockPageContext());
+            await Task.WhenAny(connect, Task.Delay(1000)); // the fifth waits for a slot
+            quiet[0].Close(); // one of them gives up, which frees a slot
+            var (fifth, proxy) = await connect;
+            using var ssl = new SslStream(fifth, false, (_, _, _, _) => true);
+            await ssl.AuthenticateAsClientAsync("www.blocked.test");
+            await ssl.WriteAsync("GET / HTTP/1.1\r\nHost: www.blocked.test\r\n\r\n"u8.ToArray());
+            var page = await new StreamReader(ssl).ReadToEndAsync();
+            await proxy;
+
+            Assert.StartsWith("HTTP/1.1 403", page);
+            Assert.Contains("pack:www.blocked.test", page);
+        }
+        finally
+        {
+            quiet.ForEach(q => q.Close());
+            PackBlocklistStore.Set(null!);
+            KeywordBlockStore.Set([], engineEnabled: false);
+        }
+    }
+
+    [Fact]
     public async Task BypassHostConnect_IsTunnelledBlind()
     {
         var echo = new TcpListener(IPAddress.Loopback, 0);
@@ -83,6 +117,24 @@ public class InspectorAndLogTests
         ns.Close();
         await proxy;
         echo.Stop();
+    }
+
+    [Fact]
+    public async Task ReadHttpMessage_HeadersOnly_KeepsBodyBytesReadWithThem()
+    {
+        var post = Encoding.ASCII.GetBytes("POST /form HTTP/1.1\r\nHost: site.test\r\nContent-Length: 7\r\n\r\na=1&b=2");
+        var raw = await HttpsContentInspector.ReadHttpMessageAsync(new MemoryStream(post), CancellationToken.None, includeBody: false);
+        Assert.Equal(post, raw);
+    }
+
+    [Fact]
+    public async Task ReadHttpMessage_BodyPastTheScanLimit_LeavesTheRestUnreadWithoutAGap()
+    {
+        var html = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\n\r\n" + new string('a', 100_000));
+        var stream = new MemoryStream(html);
+        var head = await HttpsContentInspector.ReadHttpMessageAsync(stream, CancellationToken.None, includeBody: true);
+        Assert.Equal(html[..head.Length], head);
+        Assert.Equal(head.Length, stream.Position); // the rest is pumped on from here, so nothing read may be dropped
     }
 
     [Fact]

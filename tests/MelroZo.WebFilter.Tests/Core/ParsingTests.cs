@@ -122,6 +122,14 @@ public class ParsingTests
     }
 
     [Fact]
+    public void HttpRequest_TakesTheHostHeaderNotOneWhoseNameEndsInHost()
+    {
+        var req = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nX-Forwarded-Host: proxy.example.net\r\nHost: www.example.com\r\n\r\n");
+        Assert.True(HttpHostParser.TryGetHostAndPath(req, out var host, out _, out _));
+        Assert.Equal("www.example.com", host);
+    }
+
+    [Fact]
     public void TlsAndHttpParsers_RejectOtherOrBrokenPayloads()
     {
         var hello = ClientHello("example.com");

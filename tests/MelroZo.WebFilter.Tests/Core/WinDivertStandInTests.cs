@@ -108,6 +108,27 @@ public class WinDivertStandInTests : IDisposable
     }
 
     [Fact]
+    public void FilterEngine_ReleasesHeldPacketsDueTogetherInCaptureOrder()
+    {
+        // 1,000,000 B/s: four 60000 B packets spend the 250000 B bucket, the rest is held about 50 ms,
+        // and the 400 B packets behind it (0.4 ms each) fall due in the same millisecond.
+        var burst = Enumerable.Range(0, 5).Select(_ => (false, Tcp(Server, Client, 60000)));
+        var tail = Enumerable.Range(401, 10).Select(len => (false, Tcp(Server, Client, len)));
+        Capture([.. burst, .. tail]);
+        var (engine, logs) = NewEngine(1_000_000);
+        using (logs)
+        using (engine)
+        {
+            engine.Start();
+            Assert.True(WaitFor(() => File.Exists(SendLog) && File.ReadLines(SendLog).Count() == 15));
+            engine.Stop();
+        }
+
+        var lengths = File.ReadLines(SendLog).Select(l => int.Parse(l.Split(' ')[2])).ToList();
+        Assert.Equal([.. Enumerable.Repeat(60000, 5), .. Enumerable.Range(401, 10)], lengths);
+    }
+
+    [Fact]
     public void FilterEngine_Start_ReportsTheWin32ErrorWhenWinDivertOpenFails()
     {
         Capture();
