@@ -169,31 +169,59 @@ public partial class MainWindow : Window
     private async void AddAllowed_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || string.IsNullOrWhiteSpace(AllowedInput.Text)) return;
-        await _api.AddSiteAsync(allowed: true, AllowedInput.Text);
-        AllowedInput.Clear();
-        await SafeRefreshAsync();
+        try
+        {
+            await _api.AddSiteAsync(allowed: true, AllowedInput.Text);
+            AllowedInput.Clear();
+            await SafeRefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            WpfMessageBox.Show(ex.Message, "Site eklenemedi");
+        }
     }
 
     private async void RemoveAllowed_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || AllowedList.SelectedItem is not SiteDto site) return;
-        await _api.DeleteSiteAsync(allowed: true, site.Id);
-        await SafeRefreshAsync();
+        try
+        {
+            await _api.DeleteSiteAsync(allowed: true, site.Id);
+            await SafeRefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            WpfMessageBox.Show(ex.Message, "Site silinemedi");
+        }
     }
 
     private async void AddBlocked_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || string.IsNullOrWhiteSpace(BlockedInput.Text)) return;
-        await _api.AddSiteAsync(allowed: false, BlockedInput.Text);
-        BlockedInput.Clear();
-        await SafeRefreshAsync();
+        try
+        {
+            await _api.AddSiteAsync(allowed: false, BlockedInput.Text);
+            BlockedInput.Clear();
+            await SafeRefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            WpfMessageBox.Show(ex.Message, "Site eklenemedi");
+        }
     }
 
     private async void RemoveBlocked_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || BlockedList.SelectedItem is not SiteDto site) return;
-        await _api.DeleteSiteAsync(allowed: false, site.Id);
-        await SafeRefreshAsync();
+        try
+        {
+            await _api.DeleteSiteAsync(allowed: false, site.Id);
+            await SafeRefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            WpfMessageBox.Show(ex.Message, "Site silinemedi");
+        }
     }
 
     private async void AddKeyword_Click(object sender, RoutedEventArgs e)
@@ -201,17 +229,31 @@ public partial class MainWindow : Window
         if (_api == null || string.IsNullOrWhiteSpace(KeywordInput.Text)) return;
         if (!int.TryParse(WeightInput.Text, out var w) || w < 1) w = 1;
         w = Math.Clamp(w, 1, 99);
-        await _api.AddKeywordAsync(KeywordInput.Text, w);
-        KeywordInput.Clear();
-        WeightInput.Text = "1";
-        await SafeRefreshAsync();
+        try
+        {
+            await _api.AddKeywordAsync(KeywordInput.Text, w);
+            KeywordInput.Clear();
+            WeightInput.Text = "1";
+            await SafeRefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            WpfMessageBox.Show(ex.Message, "Kelime eklenemedi");
+        }
     }
 
     private async void RemoveKeyword_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || KeywordList.SelectedItem is not KeywordAdminDto kw) return;
-        await _api.DeleteKeywordAsync(kw.Id);
-        await SafeRefreshAsync();
+        try
+        {
+            await _api.DeleteKeywordAsync(kw.Id);
+            await SafeRefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            WpfMessageBox.Show(ex.Message, "Kelime silinemedi");
+        }
     }
 
     private async void AddTitleKeyword_Click(object sender, RoutedEventArgs e)
@@ -219,17 +261,31 @@ public partial class MainWindow : Window
         if (_api == null || string.IsNullOrWhiteSpace(TitleKeywordInput.Text)) return;
         if (!int.TryParse(TitleWeightInput.Text, out var tw) || tw < 1) tw = 1;
         tw = Math.Clamp(tw, 1, 99);
-        await _api.AddTitleKeywordAsync(TitleKeywordInput.Text, tw);
-        TitleKeywordInput.Clear();
-        TitleWeightInput.Text = "1";
-        await SafeRefreshAsync();
+        try
+        {
+            await _api.AddTitleKeywordAsync(TitleKeywordInput.Text, tw);
+            TitleKeywordInput.Clear();
+            TitleWeightInput.Text = "1";
+            await SafeRefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            WpfMessageBox.Show(ex.Message, "Kelime eklenemedi");
+        }
     }
 
     private async void RemoveTitleKeyword_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || TitleKeywordList.SelectedItem is not KeywordAdminDto kw) return;
-        await _api.DeleteTitleKeywordAsync(kw.Id);
-        await SafeRefreshAsync();
+        try
+        {
+            await _api.DeleteTitleKeywordAsync(kw.Id);
+            await SafeRefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            WpfMessageBox.Show(ex.Message, "Kelime silinemedi");
+        }
     }
 
     private async void UninstallServer_Click(object sender, RoutedEventArgs e)
@@ -436,6 +492,7 @@ public partial class MainWindow : Window
         {
             if (_filterUiSnapshot != null)
                 RestoreFilterUiSnapshot(_filterUiSnapshot);
+            _filterUiSnapshot = null;
             SetFilterDependentEnabled(true);
             UpdateFamilyOptionsPanelEnabled();
             return;

@@ -280,13 +280,20 @@ public partial class MainWindow : Window
             return;
         if (!int.TryParse(ListenPortBox.Text, out var port))
             port = 33333;
-        await _api.SaveServerConfigAsync(new ServerConfigDto
+        try
         {
-            ListenIp = ListenIpBox.Text.Trim(),
-            ListenPort = port
-        });
-        StatusText.Text = "Dinleme ayari kaydedildi. Servisi yeniden baslatin.";
-        await SafeRefreshAsync();
+            await _api.SaveServerConfigAsync(new ServerConfigDto
+            {
+                ListenIp = ListenIpBox.Text.Trim(),
+                ListenPort = port
+            });
+            StatusText.Text = "Dinleme ayari kaydedildi. Servisi yeniden baslatin.";
+            await SafeRefreshAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "Dinleme ayarı kaydedilemedi");
+        }
     }
 
     private void CopyHint_Click(object sender, RoutedEventArgs e)

@@ -239,28 +239,28 @@ public sealed class ServerApiClient
     public async Task<List<SiteDto>> GetSitesAsync(bool allowed)
         => await _http.GetFromJsonAsync<List<SiteDto>>(allowed ? "api/v1/sites/allowed" : "api/v1/sites/blocked", JsonOpts) ?? [];
 
-    public Task AddSiteAsync(bool allowed, string domain)
-        => _http.PostAsJsonAsync(allowed ? "api/v1/sites/allowed" : "api/v1/sites/blocked",
-            new AddSiteRequest { Domain = domain });
+    public async Task AddSiteAsync(bool allowed, string domain)
+        => (await _http.PostAsJsonAsync(allowed ? "api/v1/sites/allowed" : "api/v1/sites/blocked",
+            new AddSiteRequest { Domain = domain })).EnsureSuccessStatusCode();
 
-    public Task DeleteSiteAsync(bool allowed, long id)
-        => _http.DeleteAsync((allowed ? $"api/v1/sites/allowed/{id}" : $"api/v1/sites/blocked/{id}"));
+    public async Task DeleteSiteAsync(bool allowed, long id)
+        => (await _http.DeleteAsync((allowed ? $"api/v1/sites/allowed/{id}" : $"api/v1/sites/blocked/{id}"))).EnsureSuccessStatusCode();
 
     public async Task<List<KeywordAdminDto>> GetKeywordsAsync()
         => await _http.GetFromJsonAsync<List<KeywordAdminDto>>("api/v1/keywords", JsonOpts) ?? [];
 
-    public Task AddKeywordAsync(string keyword, int weight)
-        => _http.PostAsJsonAsync("api/v1/keywords", new AddKeywordRequest { Keyword = keyword, Weight = weight });
+    public async Task AddKeywordAsync(string keyword, int weight)
+        => (await _http.PostAsJsonAsync("api/v1/keywords", new AddKeywordRequest { Keyword = keyword, Weight = weight })).EnsureSuccessStatusCode();
 
-    public Task DeleteKeywordAsync(long id) => _http.DeleteAsync($"api/v1/keywords/{id}");
+    public async Task DeleteKeywordAsync(long id) => (await _http.DeleteAsync($"api/v1/keywords/{id}")).EnsureSuccessStatusCode();
 
     public async Task<List<KeywordAdminDto>> GetTitleKeywordsAsync()
         => await _http.GetFromJsonAsync<List<KeywordAdminDto>>("api/v1/title-keywords", JsonOpts) ?? [];
 
-    public Task AddTitleKeywordAsync(string keyword, int weight)
-        => _http.PostAsJsonAsync("api/v1/title-keywords", new AddKeywordRequest { Keyword = keyword, Weight = weight });
+    public async Task AddTitleKeywordAsync(string keyword, int weight)
+        => (await _http.PostAsJsonAsync("api/v1/title-keywords", new AddKeywordRequest { Keyword = keyword, Weight = weight })).EnsureSuccessStatusCode();
 
-    public Task DeleteTitleKeywordAsync(long id) => _http.DeleteAsync($"api/v1/title-keywords/{id}");
+    public async Task DeleteTitleKeywordAsync(long id) => (await _http.DeleteAsync($"api/v1/title-keywords/{id}")).EnsureSuccessStatusCode();
 
     public async Task<SettingsDto> GetSettingsAsync()
         => await _http.GetFromJsonAsync<SettingsDto>("api/v1/settings", JsonOpts) ?? new SettingsDto();

@@ -112,8 +112,8 @@ public sealed class AdminRouteTests(AdminServer server) : IClassFixture<AdminSer
         Assert.Contains("kotu-site.com", Db.GetPolicy().BlockedSites);
         Assert.True(Db.GetPolicyVersion() > v0);
 
-        var dup = await (Task<HttpResponseMessage>)Api.AddSiteAsync(false, "KOTU-SITE.com");
-        var blank = await (Task<HttpResponseMessage>)Api.AddSiteAsync(true, "  ");
+        var dup = await Assert.ThrowsAsync<HttpRequestException>(() => Api.AddSiteAsync(false, "KOTU-SITE.com"));
+        var blank = await Assert.ThrowsAsync<HttpRequestException>(() => Api.AddSiteAsync(true, "  "));
         Assert.Equal(HttpStatusCode.BadRequest, dup.StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, blank.StatusCode);
         Assert.Single(await Api.GetSitesAsync(false), s => s.Domain == "kotu-site.com");
@@ -133,7 +133,7 @@ public sealed class AdminRouteTests(AdminServer server) : IClassFixture<AdminSer
         Assert.Equal(1, tk.Weight);
         Assert.Contains(Db.GetPolicy().Keywords, k => k.Keyword == "kumar" && k.Weight == 3);
 
-        var blank = await (Task<HttpResponseMessage>)Api.AddKeywordAsync("   ", 1);
+        var blank = await Assert.ThrowsAsync<HttpRequestException>(() => Api.AddKeywordAsync("   ", 1));
         Assert.Equal(HttpStatusCode.BadRequest, blank.StatusCode);
 
         await Api.DeleteKeywordAsync(kw.Id);
