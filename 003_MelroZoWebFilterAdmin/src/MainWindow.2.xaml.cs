@@ -85,9 +85,7 @@ public partial class MainWindow : Window
         _pendingUpdate = manifest;
         UpdateCheckStatusText.Text = $"Yeni sürüm: v{manifest.Version} (yüklü: v{AppVersion.Current})";
 
-        if (!silent && !_updateDismissed)
-            ShowUpdateBanner(manifest);
-        else
+        if (!silent || !_updateDismissed)
             ShowUpdateBanner(manifest);
     }
 
@@ -120,7 +118,7 @@ public partial class MainWindow : Window
         if (_pendingUpdate == null || !_pendingUpdate.IsValid)
         {
             await CheckRemoteUpdateAsync(silent: false);
-            if (_pendingUpdate == null)
+            if (_pendingUpdate == null || !_pendingUpdate.IsValid)
             {
                 WpfMessageBox.Show("Uygulanacak güncelleme bulunamadı.", "Güncelleme", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;

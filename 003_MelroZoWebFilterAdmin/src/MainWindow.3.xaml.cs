@@ -202,7 +202,7 @@ public partial class MainWindow : Window
             foreach (var pc in comps.OrderBy(x => x.DisplayName, StringComparer.Create(new CultureInfo("tr-TR"), true)))
                 opts.Add(new LogComputerOption(pc.Id, pc.DisplayName));
         }
-        catch { }
+        catch { return; }
 
         LogsComputerBox.ItemsSource = opts;
         LogsComputerBox.DisplayMemberPath = "Name";

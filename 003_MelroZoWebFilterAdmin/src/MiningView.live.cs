@@ -66,9 +66,18 @@ public partial class MiningView
 
         button.IsEnabled = false;
         this.MiningError.Text = row.Name + " sunucuya iniyor…";
-        var error = await this._api.DownloadMinerUpdateAsync(row.Id);
-        this.MiningError.Text = error ?? row.Name + " indi. Masalar paketi sunucudan alacak.";
+        string? error;
+        try
+        {
+            error = await this._api.DownloadMinerUpdateAsync(row.Id);
+        }
+        catch (Exception ex)
+        {
+            error = "İndirme olmadı: " + ex.Message;
+        }
+
         await this.LoadVersionsAsync();
+        this.MiningError.Text = error ?? row.Name + " indi. Masalar paketi sunucudan alacak.";
     }
 
     private async Task ReloadAsync()
