@@ -467,7 +467,7 @@ internal static class SetupEngine
         if (scCode != 0)
         {
             // Silinme kuyrukta kaldıysa ikinci deneme
-            System.Threading.Thread.Sleep(2000);
+            Thread.Sleep(2000);
             StopDeleteService(name);
             scCode = RunExit("sc.exe", scArgs);
             if (scCode != 0)
@@ -720,17 +720,17 @@ internal static class SetupEngine
         TryReadJsonObject(Path.Combine(ServerDataDir, "server.json")) ?? TryReadJsonObject(Path.Combine(serverBinDir, "server.json"));
 
     public static int WriteServerListenConfig(string serverBinDir, int uiPort, string ethernetIp,
-        Dictionary<string, JsonElement>? previousBinConfig)
+        Dictionary<string, JsonElement>? previousConfig)
     {
         var listenIp = "0.0.0.0";
         var p = uiPort is >= 1 and <= 65535 ? uiPort : 33333;
-        var prevIp = TryGetString(previousBinConfig, "listenIp");
+        var prevIp = TryGetString(previousConfig, "listenIp");
         if (!string.IsNullOrWhiteSpace(prevIp))
             listenIp = prevIp;
 
         // Onceki dosyadaki diger anahtarlar (or. hashrateApiKey) korunur.
         var cfg = new Dictionary<string, object?>();
-        foreach (var prev in new[] { previousBinConfig, TryReadJsonObject(Path.Combine(ServerDataDir, "server.json")) })
+        foreach (var prev in new[] { previousConfig, TryReadJsonObject(Path.Combine(ServerDataDir, "server.json")) })
             foreach (var kv in prev ?? []) cfg[kv.Key] = kv.Value;
         cfg["listenIp"] = listenIp; cfg["listenPort"] = p; cfg["ethernetIp"] = ethernetIp;
         WriteJson(Path.Combine(serverBinDir, "server.json"), cfg);
@@ -740,15 +740,14 @@ internal static class SetupEngine
 
     public static void WriteAdminConnectionConfig(string ethernetIp, int listenPort, bool preserveExisting)
     {
-        var dir = Path.Combine(SetupEngine.AdminDataDir);
-        var adminPath = Path.Combine(dir, "admin.json");
+        var adminPath = Path.Combine(AdminDataDir, "admin.json");
         var previous = TryReadJsonObject(adminPath);
         var serverUrl = $"http://127.0.0.1:{listenPort}";
         if (preserveExisting)
         {
             var prevUrl = TryGetString(previous, "serverUrl");
             if (!string.IsNullOrWhiteSpace(prevUrl))
-                serverUrl = prevUrl!;
+                serverUrl = prevUrl;
         }
 
         WriteJson(adminPath, new { serverUrl, ethernetIp });
