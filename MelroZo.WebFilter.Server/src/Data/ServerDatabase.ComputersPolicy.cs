@@ -35,7 +35,7 @@ ORDER BY display_name
         while (r.Read())
         {
             DateTime? lastSeen = r.IsDBNull(7) ? null : DateTime.Parse(r.GetString(7), null, System.Globalization.DateTimeStyles.RoundtripKind);
-            var online = lastSeen.HasValue && (now - lastSeen.Value).TotalSeconds <= 8;
+            var online = lastSeen.HasValue && (now - lastSeen.Value).TotalSeconds <= OnlineTimeoutSeconds;
             list.Add(new ComputerDto
             {
                 Id = r.GetInt64(0),
@@ -83,7 +83,7 @@ r.GetInt32(35) is var _agv && _agv > 0 ? _agv : null,
                 TemperaturesUtc = r.IsDBNull(40) ? null : DateTime.Parse(r.GetString(40), null, System.Globalization.DateTimeStyles.RoundtripKind),
                 CpuTemperatureSource = r.IsDBNull(41) ? null : r.GetString(41),
                 GpuTemperatureSource = r.IsDBNull(42) ? null : r.GetString(42),
-                ExtensionOnline = !r.IsDBNull(43) && DateTime.TryParse(r.GetString(43), null, System.Globalization.DateTimeStyles.RoundtripKind, out var eo) && (now - eo).TotalSeconds <= 150,
+                ExtensionOnline = !r.IsDBNull(43) && DateTime.TryParse(r.GetString(43), null, System.Globalization.DateTimeStyles.RoundtripKind, out var eo) && (now - eo).TotalSeconds <= ExtensionOnlineSeconds,
             });
         }
         return list;

@@ -356,7 +356,7 @@ ORDER BY (COALESCE(SUM(u.upload_bytes),0) + COALESCE(SUM(u.download_bytes),0)) D
                 var lastSeen = r.IsDBNull(4)
                     ? (DateTime?)null
                     : DateTime.Parse(r.GetString(4), null, System.Globalization.DateTimeStyles.RoundtripKind);
-                var online = lastSeen.HasValue && (now - lastSeen.Value).TotalSeconds <= 8;
+                var online = lastSeen.HasValue && (now - lastSeen.Value).TotalSeconds <= OnlineTimeoutSeconds;
                 if (online) onlineCount++;
 
                 var up = unlimited && !online ? 0L : r.GetInt64(7);
