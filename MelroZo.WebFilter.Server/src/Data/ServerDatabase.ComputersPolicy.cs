@@ -75,7 +75,7 @@ ORDER BY display_name
                 NetworkSpeedMbps = r.IsDBNull(33) ? 0 : r.GetInt64(33),
                 PacketEngineEnabled = !r.IsDBNull(34) && r.GetInt32(34) != 0,
                 AgeGroupBlockMin = r.IsDBNull(35) ? null : 
-r.GetInt32(35) is var _agv && _agv > 0 ? _agv : null,
+r.GetInt32(35) is var ageMin && ageMin > 0 ? ageMin : null,
                 CpuTemperature = r.IsDBNull(36) ? null : r.GetDouble(36),
                 GpuTemperature = r.IsDBNull(37) ? null : r.GetDouble(37),
                 GpuMemoryTemperature = r.IsDBNull(38) ? null : r.GetDouble(38),

@@ -246,7 +246,7 @@ public sealed partial class ServerDatabase
     {
         using var conn = Open();
 
-        long usageBase = 0, downBase = 0;
+        long upBase = 0, downBase = 0;
         using (var bc = conn.CreateCommand())
         {
             bc.CommandText = "SELECT COALESCE(session_up_report,0), COALESCE(session_down_report,0) FROM computers WHERE id=$id AND agent_token=$t";
@@ -254,13 +254,13 @@ public sealed partial class ServerDatabase
             bc.Parameters.AddWithValue("$t", req.AgentToken);
             using var br = bc.ExecuteReader();
             if (!br.Read()) return new HeartbeatResponse { Ok = false };
-            usageBase = br.GetInt64(0);
+            upBase = br.GetInt64(0);
             downBase = br.GetInt64(1);
         }
 
         var totalUp = Math.Max(0L, req.SessionUploadBytes);
         var totalDown = Math.Max(0L, req.SessionDownloadBytes);
-        var deltaUp = totalUp >= usageBase ? totalUp - usageBase : totalUp;
+        var deltaUp = totalUp >= upBase ? totalUp - upBase : totalUp;
         var deltaDown = totalDown >= downBase ? totalDown - downBase : totalDown;
         if (deltaUp == 0 && deltaDown == 0 && (req.UploadBps > 0 || req.DownloadBps > 0))
         {

@@ -502,7 +502,7 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
         var hash = Get(conn, "server_config", "admin_password_hash", "");
         if (string.IsNullOrEmpty(salt) || string.IsNullOrEmpty(hash)) return false;
         if (IsPbkdf2Hash(hash)) return VerifyPbkdf2(hash, password);
-        if (!string.Equals(hash, HashPassword(password, salt), StringComparison.OrdinalIgnoreCase)) return false;
+        if (!string.Equals(hash, LegacyHashPassword(password, salt), StringComparison.OrdinalIgnoreCase)) return false;
         SetAdminPassword(password); // eski tek SHA-256 kaydı PBKDF2 biçimine yükseltilir
         return true;
     }
@@ -542,7 +542,7 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
     }
 
     /// <summary>Eski biçim (tek tuzlu SHA-256); yalnız eski kayıtları doğrulamak için.</summary>
-    private static string HashPassword(string password, string salt)
+    private static string LegacyHashPassword(string password, string salt)
     {
         var bytes = System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(salt + ":" + password));
