@@ -39,9 +39,9 @@ public sealed class BlocklistUpdateWorker : BackgroundService
                 if (BlocklistPackService.AnyPackEnabled(
                         s.BlocklistSocialEnabled, s.BlocklistGamblingEnabled))
                 {
-                    var force = !_packs.HasPackFile
+                    var due = !_packs.HasPackFile
                                 || BlocklistPackService.IsDue(s.BlocklistSocialUpdatedUtc);
-                    if (force)
+                    if (due)
                         await _packs.UpdateIfDueAsync(stoppingToken, force: !_packs.HasPackFile).ConfigureAwait(false);
                 }
             }

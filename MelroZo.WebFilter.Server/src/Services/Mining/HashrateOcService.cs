@@ -213,7 +213,7 @@ public sealed class HashrateOcService
             var memory = Field(chunk, "Memory");
             var hashrate = Field(chunk, "Hashrate");
             var efficiency = Field(chunk, "Efficiency");
-            var source = Reported(chunk);
+            var reported = Reported(chunk);
             list.Add(new MiningOcProfileDto
             {
                 Index = list.Count,
@@ -223,7 +223,7 @@ public sealed class HashrateOcService
                 CoreLock = coreLock,
                 MemLock = memLock,
                 Title = Title(list.Count + 1, level, when, hashrate),
-                Lines = Lines(power, source, efficiency, core, coreLock, mem, memLock, memory, miner)
+                Lines = Lines(power, reported, efficiency, core, coreLock, mem, memLock, memory, miner)
             });
         }
         return list;
@@ -265,10 +265,10 @@ public sealed class HashrateOcService
         if (efficiency.Length > 0) first += ". Verim " + efficiency;
         var second = "Çekirdek kaydırma " + Signed(coreOffset) + ". Çekirdek kilidi " + Lock(coreLock);
         var third = "Bellek kaydırma " + Signed(memOffset) + ". Bellek kilidi " + Lock(memLock);
-        var source2 = "";
-        if (memory.Length > 0) source2 += memory;
-        if (source.Length > 0) source2 += (source2.Length > 0 ? ". Ölçen " : "Ölçen ") + source;
-        return first + ".\n" + second + ".\n" + third + "." + (source2.Length > 0 ? "\n" + source2 + "." : "");
+        var fourth = "";
+        if (memory.Length > 0) fourth += memory;
+        if (source.Length > 0) fourth += (fourth.Length > 0 ? ". Ölçen " : "Ölçen ") + source;
+        return first + ".\n" + second + ".\n" + third + "." + (fourth.Length > 0 ? "\n" + fourth + "." : "");
     }
 
     private static string Signed(int? value)
