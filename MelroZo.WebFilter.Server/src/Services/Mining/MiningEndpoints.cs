@@ -75,8 +75,7 @@ public static class MiningEndpoints
             }
             else if (req.OcIndex is { } idx && req.ComputerIds.Count > 0)
             {
-                var applyErr = await oc.ApplyIndexAsync(db, req.ComputerIds[0], idx, ct);
-                ocNote = applyErr;
+                ocNote = await oc.ApplyIndexAsync(db, req.ComputerIds[0], idx, ct);
             }
 
             return Results.Ok(new { ok = true, note = ocNote });
