@@ -230,7 +230,7 @@ public sealed class FilterEngine : IDisposable
                                 Addr = addr,
                                 DueTick = due
                             });
-                            Interlocked.Add(ref _delayedBytes, (long)readLen);
+                            Interlocked.Add(ref _delayedBytes, readLen);
                             _delayWake.Set();
                         }
                     }
@@ -259,7 +259,7 @@ public sealed class FilterEngine : IDisposable
         {
             while (!_cts.IsCancellationRequested)
             {
-                if (_delayQueueReady(held))
+                if (ReleaseDuePackets(held))
                 {
                     continue;
                 }
@@ -283,7 +283,7 @@ public sealed class FilterEngine : IDisposable
     /// Pulls everything from the capture-thread handoff queue and releases/sends any work that is already due.
     /// Things still on their timer are copied into <paramref name="held"/> for the next pass.
     /// </summary>
-    private bool _delayQueueReady(List<DelayedPacket> held)
+    private bool ReleaseDuePackets(List<DelayedPacket> held)
     {
         bool any = false;
         while (_delayed.TryDequeue(out var next))
