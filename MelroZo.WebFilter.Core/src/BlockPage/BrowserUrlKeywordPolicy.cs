@@ -21,12 +21,12 @@ public static class BrowserUrlKeywordPolicy
     private const int OldBlocklistMax = 8099;
 
     public static void Apply(
-        IEnumerable<(string Pattern, int CategoryId)> keywords,
+        IEnumerable<(string Pattern, int MinCount)> keywords,
         bool engineEnabled,
         bool httpsContentInspect = false)
     {
         KeywordBlockStore.Set(
-            keywords.Select(k => (k.Pattern, k.CategoryId)),
+            keywords,
             engineEnabled,
             httpsContentInspect);
 
