@@ -36,7 +36,7 @@ public static class HttpsContentInspector
             var packEarly = PackBlocklistStore.TryDescribe(host);
             var classifiedEarly = KeywordBlockStore.ClassifyUrlHit(host, urlGuess);
 
-            // HVCI Adım 2: engel yoksa CPU-pahalı TLS MITM atlanır, tünel ile geçirilir
+            // HVCI: engel yoksa CPU-pahalı TLS MITM atlanır, tünel ile geçirilir
             if (!packEarly.HasValue && !classifiedEarly.HasValue && KeywordBlockStore.HvciPassthroughProxy)
             {
                 BlockEventLog.ReportAllow(host, urlGuess, port);
@@ -44,8 +44,8 @@ public static class HttpsContentInspector
                 return;
             }
 
-            byte[] c = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection Established\r\nProxy-Agent: MelroZo\r\n\r\n");
-            await clientStream.WriteAsync(c, ct).ConfigureAwait(false);
+            byte[] connectOk = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection Established\r\nProxy-Agent: MelroZo\r\n\r\n");
+            await clientStream.WriteAsync(connectOk, ct).ConfigureAwait(false);
 
             using var clientSsl = new SslStream(clientStream, leaveInnerStreamOpen: false);
             await AuthenticateAsServerAsync(clientSsl, host, getLeafCert, ct).ConfigureAwait(false);
@@ -160,13 +160,13 @@ public static class HttpsContentInspector
                 return;
             }
 
-            var glossary = KeywordBlockStore.ClassifyUrlHit(host, fullUrl)
+            var classified = KeywordBlockStore.ClassifyUrlHit(host, fullUrl)
                 ?? KeywordBlockStore.ClassifyUrlHit(host, path)
                 ?? KeywordBlockStore.ClassifyUrlHit(host, pathRaw);
-            if (glossary.HasValue)
+            if (classified.HasValue)
             {
                 releaseGate();
-                await SendBlockedPageAsync(clientSsl, ctx, host, glossary.Value.Description, glossary.Value.Hit, fullUrl, ct).ConfigureAwait(false);
+                await SendBlockedPageAsync(clientSsl, ctx, host, classified.Value.Description, classified.Value.Hit, fullUrl, ct).ConfigureAwait(false);
                 return;
             }
 
@@ -245,7 +245,6 @@ public static class HttpsContentInspector
         {
             clientSsl.Dispose();
         }
-        return;
     }
 
     private static async Task PipeMitmAsync(SslStream clientSsl, string host, int port, byte[] reqRaw, CancellationToken ct)
@@ -389,12 +388,12 @@ public static class HttpsContentInspector
         try { await remote.ConnectAsync(host, port, connectCts.Token).ConfigureAwait(false); }
         catch { return; }
         remote.NoDelay = true;
-        var b = remote.GetStream();
+        var remoteStream = remote.GetStream();
 
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
         linked.CancelAfter(IdleCutoff);
-        var t1 = CopyAsync(clientStream, b, linked);
-        var t2 = CopyAsync(b, clientStream, linked);
+        var t1 = CopyAsync(clientStream, remoteStream, linked);
+        var t2 = CopyAsync(remoteStream, clientStream, linked);
         await Task.WhenAny(t1, t2).ConfigureAwait(false);
         linked.Cancel();
         try { await Task.WhenAll(t1, t2).ConfigureAwait(false); } catch { }
@@ -438,9 +437,9 @@ public static class HttpsContentInspector
         await clientSsl.FlushAsync(ct).ConfigureAwait(false);
     }
 
-    private static bool IsScannableContent(string headersLower)
+    private static bool IsScannableContent(string headers)
     {
-        var h = headersLower.ToLowerInvariant();
+        var h = headers.ToLowerInvariant();
         return h.Contains("content-type: text/html", StringComparison.Ordinal) ||
                h.Contains("content-type: application/xhtml", StringComparison.Ordinal) ||
                h.Contains("content-type: text/plain", StringComparison.Ordinal) ||
@@ -493,7 +492,7 @@ public static class HttpsContentInspector
             {
                 var headerEnd = end + 4;
                 var headerText = text[..end];
-                var bodyAlready = data.Length > headerEnd && headerEnd < data.Length
+                var bodyAlready = data.Length > headerEnd
                     ? data[headerEnd..] : Array.Empty<byte>();
                 var headerBytes = new byte[headerEnd];
                 Buffer.BlockCopy(data, 0, headerBytes, 0, headerEnd);
