@@ -148,7 +148,7 @@ public static class KeywordBlockStore
             extraBypass = (string[])_extraBypassSuffixes.Clone();
         }
 
-        var ss = $"PROXY 127.0.0.1:{proxyPort}";
+        var proxy = $"PROXY 127.0.0.1:{proxyPort}";
 
         var sb = new StringBuilder(2000);
         sb.AppendLine(hvciPassthrough
@@ -191,7 +191,7 @@ public static class KeywordBlockStore
 
         if (hvciPassthrough)
         {
-            sb.AppendLine($"  return '{ss}';");
+            sb.AppendLine($"  return '{proxy}';");
             sb.AppendLine("}");
             return sb.ToString();
         }
@@ -215,8 +215,8 @@ public static class KeywordBlockStore
         {
             var k = EscapeJs(pattern);
             var min = Math.Max(1, minCount);
-            sb.AppendLine($"  if (_vipCount(u, '{k}') >= {min}) return '{ss}';");
-            sb.AppendLine($"  if (_vipCount(h, '{k}') >= {min}) return '{ss}';");
+            sb.AppendLine($"  if (_vipCount(u, '{k}') >= {min}) return '{proxy}';");
+            sb.AppendLine($"  if (_vipCount(h, '{k}') >= {min}) return '{proxy}';");
         }
         sb.AppendLine("  return 'DIRECT';");
         sb.AppendLine("}");
