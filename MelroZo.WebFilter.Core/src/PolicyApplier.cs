@@ -125,8 +125,8 @@ public static class PolicyApplier
 
     private static void ApplyBrowserExtension(PolicyDto policy, string? extensionServerUrl)
     {
-        var browserPackRequested = policy.EngineEnabled && policy.BrowserExtensionEnabled;
-        BrowserExtensionPolicy.ApplyForceInstall(browserPackRequested);
+        var extensionRequested = policy.EngineEnabled && policy.BrowserExtensionEnabled;
+        BrowserExtensionPolicy.ApplyForceInstall(extensionRequested);
     }
 
     private static void ApplyDnsLockConfig(PolicyDto policy)
