@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfMessageBoxButton = System.Windows.MessageBoxButton;
 using WpfMessageBoxResult = System.Windows.MessageBoxResult;
-using WinFormsNotifyIcon = System.Windows.Forms.NotifyIcon;
 using MelroZo.WebFilter.Contracts;
 
 namespace MelroZo.WebFilter.Admin;

@@ -11,8 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using MelroZo.WebFilter.Contracts;
-using WinFormsIcon = System.Drawing.Icon;
-using WinFormsMouseButtons = System.Windows.Forms.MouseButtons;
 using WinFormsToolTipIcon = System.Windows.Forms.ToolTipIcon;
 
 namespace MelroZo.WebFilter.Admin;
