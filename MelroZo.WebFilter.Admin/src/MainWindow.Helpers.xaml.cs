@@ -128,14 +128,13 @@ public partial class MainWindow : Window
 
     internal static string FormatMbps(long bps)
     {
-        double mbps = ((bps <= 0) ? 0.0 : ((double)bps * 8.0 / 1000000.0));
-        return ((mbps < 0.01) ? 0.0 : mbps).ToString("0.##");
+        double mbps = bps <= 0 ? 0.0 : bps * 8.0 / 1000000.0;
+        return (mbps < 0.01 ? 0.0 : mbps).ToString("0.##");
     }
 
     internal static string CsvQuote(string? s)
     {
-        string value = s ?? "";
-        return "\"" + value.Replace("\"", "\"\"") + "\"";
+        return "\"" + (s ?? "").Replace("\"", "\"\"") + "\"";
     }
 
     internal static string FlattenCell(string? s)
@@ -143,7 +142,7 @@ public partial class MainWindow : Window
         return (s ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
     }
 
-    private void SetChipState(Border b, global::System.Windows.Controls.TextBlock t, bool on)
+    private void SetChipState(Border b, TextBlock t, bool on)
     {
         b.Background = (System.Windows.Media.Brush)(on ? FindResource("StudioAccent") : FindResource("StudioChip"));
         t.Foreground = (System.Windows.Media.Brush)(on ? FindResource("StudioButtonFg") : FindResource("StudioText"));
@@ -158,9 +157,7 @@ public partial class MainWindow : Window
     {
         if (!d.HasValue)
             return "—";
-        DateTime local = d.Value;
-        local = local.ToLocalTime();
-        return local.ToString("dd.MM.yyyy");
+        return d.Value.ToLocalTime().ToString("dd.MM.yyyy");
     }
 
     private async Task CheckForUpdateAsync(bool silent = false)

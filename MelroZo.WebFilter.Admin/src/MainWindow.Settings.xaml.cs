@@ -122,8 +122,8 @@ public partial class MainWindow : Window
                 _computers.Move(current, targetIndex);
         }
 
-        ((System.Windows.Data.CollectionView)ComputerIcons.Items).Refresh();
-        ((System.Windows.Data.CollectionView)ComputerList.Items).Refresh();
+        ComputerIcons.Items.Refresh();
+        ComputerList.Items.Refresh();
 
         if (_selectedComputerId is { } selectedId)
         {

@@ -408,7 +408,7 @@ public partial class MiningView
         public static MiningPcRow From(MiningPcDto pc)
         {
             var tr = CultureInfo.GetCultureInfo("tr-TR");
-            var row = new MiningPcRow
+            return new MiningPcRow
             {
                 ComputerId = pc.ComputerId,
                 Name = pc.Name,
@@ -443,7 +443,6 @@ public partial class MiningView
                 TodayStops = pc.TodayStops,
                 TotalStops = pc.TotalStops,
             };
-            return row;
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;

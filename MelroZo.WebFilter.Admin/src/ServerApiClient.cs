@@ -244,7 +244,7 @@ public sealed class ServerApiClient
             new AddSiteRequest { Domain = domain })).EnsureSuccessStatusCode();
 
     public async Task DeleteSiteAsync(bool allowed, long id)
-        => (await _http.DeleteAsync((allowed ? $"api/v1/sites/allowed/{id}" : $"api/v1/sites/blocked/{id}"))).EnsureSuccessStatusCode();
+        => (await _http.DeleteAsync(allowed ? $"api/v1/sites/allowed/{id}" : $"api/v1/sites/blocked/{id}")).EnsureSuccessStatusCode();
 
     public async Task<List<KeywordAdminDto>> GetKeywordsAsync()
         => await _http.GetFromJsonAsync<List<KeywordAdminDto>>("api/v1/keywords", JsonOpts) ?? [];
