@@ -408,8 +408,8 @@ public partial class MainWindow : Window
             return;
 
         AgePcRow? row = null;
-        if (FindParentContextMenu(mi)?.PlacementTarget is FrameworkElement fe && fe.Tag is AgePcRow r1)
-            row = r1;
+        if (FindParentContextMenu(mi)?.PlacementTarget is FrameworkElement fe && fe.Tag is AgePcRow tagged)
+            row = tagged;
         if (row == null)
             return;
         await ApplyAgeFromPanelAsync(row, age);

@@ -288,13 +288,13 @@ public partial class MainWindow : Window
             MessageBoxResult.No);
         if (confirm != MessageBoxResult.Yes) return;
 
-        var confirm2 = WpfMessageBox.Show(
+        var lastConfirm = WpfMessageBox.Show(
             "Son onay: Sunucu şimdi kaldırılacak. Admin kapanacak.",
             "Son onay",
             MessageBoxButton.YesNo,
             MessageBoxImage.Stop,
             MessageBoxResult.No);
-        if (confirm2 != MessageBoxResult.Yes) return;
+        if (lastConfirm != MessageBoxResult.Yes) return;
 
         try
         {

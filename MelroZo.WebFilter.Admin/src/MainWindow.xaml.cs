@@ -580,8 +580,8 @@ public partial class MainWindow : Window
     {
         ComputerDto? c = null;
         if (sender is MenuItem mi && mi.Parent is ContextMenu menu &&
-            menu.PlacementTarget is FrameworkElement fe && fe.Tag is ComputerDto cc)
-            c = cc;
+            menu.PlacementTarget is FrameworkElement fe && fe.Tag is ComputerDto tagged)
+            c = tagged;
         await DeleteComputerAsync(c);
     }
 

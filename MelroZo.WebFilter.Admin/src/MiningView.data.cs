@@ -380,8 +380,8 @@ public partial class MiningView
             }
 
             var name = words.Count == 0 ? "—" : string.Join(" ", words);
-            var metin = CleanMemory(memory);
-            return metin.Length == 0 ? name : name + " " + metin;
+            var memoryText = CleanMemory(memory);
+            return memoryText.Length == 0 ? name : name + " " + memoryText;
         }
 
         private static bool DropGpuWord(string word)

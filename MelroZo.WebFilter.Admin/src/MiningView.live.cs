@@ -368,12 +368,12 @@ public partial class MiningView
     {
         var on = (Brush)this.FindResource("StudioAccent");
         var off = (Brush)this.FindResource("StudioChip");
-        var onBack = (Brush)this.FindResource("StudioButtonFg");
-        var offBack = (Brush)this.FindResource("StudioText");
+        var onText = (Brush)this.FindResource("StudioButtonFg");
+        var offText = (Brush)this.FindResource("StudioText");
         this.MasterOn.Background = enabled ? on : off;
-        this.MasterOn.Foreground = enabled ? onBack : offBack;
+        this.MasterOn.Foreground = enabled ? onText : offText;
         this.MasterOff.Background = enabled ? off : on;
-        this.MasterOff.Foreground = enabled ? offBack : onBack;
+        this.MasterOff.Foreground = enabled ? offText : onText;
     }
 
     private async void Master_Click(object sender, RoutedEventArgs e)
@@ -431,11 +431,11 @@ public partial class MiningView
     private void PaintLockMonitor(bool on)
     {
         this._lockMonitorOff = on;
-        var blue = (Brush)this.FindResource("StudioAccent");
+        var accent = (Brush)this.FindResource("StudioAccent");
         var off = (Brush)this.FindResource("StudioChip");
         var onText = (Brush)this.FindResource("StudioButtonFg");
         var offText = (Brush)this.FindResource("StudioText");
-        this.LockMonitorOff.Background = on ? blue : off;
+        this.LockMonitorOff.Background = on ? accent : off;
         this.LockMonitorOff.Foreground = on ? onText : offText;
     }
 
@@ -1117,7 +1117,7 @@ public partial class MiningView
         }
 
         var mhz = Snap5(e.NewValue);
-        this.CoreValue.Text = FormatCore(mhz);
+        this.CoreValue.Text = FormatMhzOffset(mhz);
     }
 
     // Kaydırma bırakılınca MHz sunucuya gider.
@@ -1146,7 +1146,7 @@ public partial class MiningView
 
     private static int Snap5(double value) => (int)Math.Round(value / 5.0) * 5;
 
-    private static string FormatCore(int mhz) => mhz == 0 ? "0" : mhz > 0 ? "+" + mhz + " MHz" : mhz + " MHz";
+    private static string FormatMhzOffset(int mhz) => mhz == 0 ? "0" : mhz > 0 ? "+" + mhz + " MHz" : mhz + " MHz";
 
     private void MemSlider_Changed(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
@@ -1155,7 +1155,7 @@ public partial class MiningView
             return;
         }
 
-        this.MemValue.Text = FormatCore(Snap10(e.NewValue));
+        this.MemValue.Text = FormatMhzOffset(Snap10(e.NewValue));
     }
 
     private async void MemSlider_Done(object sender, RoutedEventArgs e)

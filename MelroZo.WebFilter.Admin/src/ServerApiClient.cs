@@ -159,20 +159,20 @@ public sealed class ServerApiClient
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
         var resp = await _http.GetAsync("api/v1/oyunmenu/computers", cts.Token);
         var raw = await resp.Content.ReadAsStringAsync(cts.Token);
-        var list = new OyunMenuComputersResult();
+        var result = new OyunMenuComputersResult();
         try
         {
-            using var j = JsonDocument.Parse(string.IsNullOrWhiteSpace(raw) ? "{}" : raw);
-            var p = j.RootElement;
-            list.Ok = p.TryGetProperty("ok", out var okEl) && okEl.ValueKind == JsonValueKind.True;
-            list.Connected = p.TryGetProperty("connected", out var cEl) && cEl.ValueKind == JsonValueKind.True;
-            list.Message = p.TryGetProperty("message", out var msgEl) ? msgEl.GetString() ?? "" : "";
+            using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(raw) ? "{}" : raw);
+            var p = doc.RootElement;
+            result.Ok = p.TryGetProperty("ok", out var okEl) && okEl.ValueKind == JsonValueKind.True;
+            result.Connected = p.TryGetProperty("connected", out var cEl) && cEl.ValueKind == JsonValueKind.True;
+            result.Message = p.TryGetProperty("message", out var msgEl) ? msgEl.GetString() ?? "" : "";
 
             if (p.TryGetProperty("computers", out var comp) && comp.ValueKind == JsonValueKind.Array)
             {
                 foreach (var row in comp.EnumerateArray())
                 {
-                    list.Computers.Add(new OyunMenuComputerRow
+                    result.Computers.Add(new OyunMenuComputerRow
                     {
                         ComputerId = ReadLong(row, "computerId"),
                         DisplayName = ReadString(row, "displayName"),
@@ -185,11 +185,11 @@ public sealed class ServerApiClient
         }
         catch
         {
-            list.Ok = false;
-            list.Message = "OyunMenu listesi okunamadı";
+            result.Ok = false;
+            result.Message = "OyunMenu listesi okunamadı";
         }
 
-        return list;
+        return result;
     }
 
     public async Task DeleteComputerAsync(long id)
@@ -405,10 +405,10 @@ public sealed class ServerApiClient
         resp.EnsureSuccessStatusCode();
     }
 
-    public async Task SetPasswordAsync(string current, string neu)
+    public async Task SetPasswordAsync(string current, string newPassword)
     {
         var resp = await _http.PostAsJsonAsync("api/v1/server/set-password",
-            new SetPasswordRequest { CurrentPassword = current, NewPassword = neu });
+            new SetPasswordRequest { CurrentPassword = current, NewPassword = newPassword });
         if (!resp.IsSuccessStatusCode)
             throw new InvalidOperationException(await resp.Content.ReadAsStringAsync());
     }
@@ -691,8 +691,8 @@ public sealed class ServerApiClient
         page.Miners = string.IsNullOrWhiteSpace(Str(pool, "miners")) ? "—" : Str(pool, "miners");
         page.Workers = string.IsNullOrWhiteSpace(Str(pool, "workers")) ? "—" : Str(pool, "workers");
         var minPay = Str(pool, "minPay");
-        var tick = Str(pool, "ticker");
-        page.Pay = string.IsNullOrWhiteSpace(minPay) ? "—" : minPay + " " + tick;
+        var ticker = Str(pool, "ticker");
+        page.Pay = string.IsNullOrWhiteSpace(minPay) ? "—" : minPay + " " + ticker;
         page.Meta = "Kryptex " + (string.IsNullOrWhiteSpace(Str(pool, "name")) ? "Pearl" : Str(pool, "name")) +
                     ". PPS+ %" + Percent(pool, "feePps", tr) + ", SOLO %" + Percent(pool, "feeSolo", tr) +
                     ". Algoritma " + (string.IsNullOrWhiteSpace(Str(pool, "algo")) ? "PearlHash" : Str(pool, "algo")) + ".";
