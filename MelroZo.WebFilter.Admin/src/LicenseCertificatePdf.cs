@@ -5,7 +5,7 @@ using System.Windows;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using MelroZoDto = MelroZo.WebFilter.Contracts.LicenseStatusDto;
+using MelroZo.WebFilter.Contracts;
 
 namespace MelroZo.WebFilter.Admin;
 
@@ -25,7 +25,7 @@ public static class LicenseCertificatePdf
     static LicenseCertificatePdf() =>
         QuestPDF.Settings.License = LicenseType.Community;
 
-    public static void Save(MelroZoDto s, string path)
+    public static void Save(LicenseStatusDto s, string path)
     {
         Document.Create(container =>
         {
@@ -39,7 +39,7 @@ public static class LicenseCertificatePdf
         }).GeneratePdf(path);
     }
 
-    private static void Compose(IContainer container, MelroZoDto s)
+    private static void Compose(IContainer container, LicenseStatusDto s)
     {
         var certNo = string.IsNullOrWhiteSpace(s.CertificateNo) ? "VIP-WF-000000" : s.CertificateNo;
         var issue = Fmt(s.IssueDate ?? s.StartDate ?? DateTime.Now);
