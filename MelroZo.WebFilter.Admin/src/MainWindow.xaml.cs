@@ -30,8 +30,7 @@ public partial class MainWindow : Window
         sb.AppendLine("════════════════════════════════════════════════════════════");
         sb.AppendLine();
 
-        var culture = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
-        var ordered = _computers.OrderBy(c => c.DisplayName, StringComparer.Create(culture, ignoreCase: true)).ToList();
+        var ordered = _computers.OrderBy(c => c.DisplayName, StringComparer.Create(TrCulture, ignoreCase: true)).ToList();
         var index = 0;
         foreach (var c in ordered)
         {
