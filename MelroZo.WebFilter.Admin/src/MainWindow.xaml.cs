@@ -11,8 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using MelroZo.WebFilter.Contracts;
-using WinFormsIcon = System.Drawing.Icon;
-using WinFormsMouseButtons = System.Windows.Forms.MouseButtons;
 using WinFormsToolTipIcon = System.Windows.Forms.ToolTipIcon;
 
 namespace MelroZo.WebFilter.Admin;
@@ -32,8 +30,7 @@ public partial class MainWindow : Window
         sb.AppendLine("════════════════════════════════════════════════════════════");
         sb.AppendLine();
 
-        var culture = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
-        var ordered = _computers.OrderBy(c => c.DisplayName, StringComparer.Create(culture, ignoreCase: true)).ToList();
+        var ordered = _computers.OrderBy(c => c.DisplayName, StringComparer.Create(TrCulture, ignoreCase: true)).ToList();
         var index = 0;
         foreach (var c in ordered)
         {
@@ -582,8 +579,8 @@ public partial class MainWindow : Window
     {
         ComputerDto? c = null;
         if (sender is MenuItem mi && mi.Parent is ContextMenu menu &&
-            menu.PlacementTarget is FrameworkElement fe && fe.Tag is ComputerDto cc)
-            c = cc;
+            menu.PlacementTarget is FrameworkElement fe && fe.Tag is ComputerDto tagged)
+            c = tagged;
         await DeleteComputerAsync(c);
     }
 

@@ -380,8 +380,8 @@ public partial class MiningView
             }
 
             var name = words.Count == 0 ? "—" : string.Join(" ", words);
-            var metin = CleanMemory(memory);
-            return metin.Length == 0 ? name : name + " " + metin;
+            var memoryText = CleanMemory(memory);
+            return memoryText.Length == 0 ? name : name + " " + memoryText;
         }
 
         private static bool DropGpuWord(string word)
@@ -408,7 +408,7 @@ public partial class MiningView
         public static MiningPcRow From(MiningPcDto pc)
         {
             var tr = CultureInfo.GetCultureInfo("tr-TR");
-            var row = new MiningPcRow
+            return new MiningPcRow
             {
                 ComputerId = pc.ComputerId,
                 Name = pc.Name,
@@ -443,7 +443,6 @@ public partial class MiningView
                 TodayStops = pc.TodayStops,
                 TotalStops = pc.TotalStops,
             };
-            return row;
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;

@@ -8,40 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using MelroZo.WebFilter.Contracts;
-using WpfAnimation = System.Windows.Media.Animation;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfColor = System.Windows.Media.Color;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfControl = System.Windows.Controls.Control;
-using WpfGrid = System.Windows.Controls.Grid;
-using WpfListBox = System.Windows.Controls.ListBox;
-using WpfListBoxItem = System.Windows.Controls.ListBoxItem;
-using WpfMenuItem = System.Windows.Controls.MenuItem;
-using WpfPanel = System.Windows.Controls.Panel;
-using WpfProgressBar = System.Windows.Controls.ProgressBar;
-using WpfScrollViewer = System.Windows.Controls.ScrollViewer;
-using WpfStackPanel = System.Windows.Controls.StackPanel;
-using WpfTextBlock = System.Windows.Controls.TextBlock;
-using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfTreeView = System.Windows.Controls.TreeView;
-using WpfTreeViewItem = System.Windows.Controls.TreeViewItem;
-using WpfPasswordBox = System.Windows.Controls.PasswordBox;
-using WpfTabControl = System.Windows.Controls.TabControl;
-using WpfDataGrid = System.Windows.Controls.DataGrid;
-using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using WpfMessageBox = System.Windows.MessageBox;
-using WpfSaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using WpfOpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using WpfClickMode = System.Windows.Controls.ClickMode;
-using WpfDayOfWeek = System.DayOfWeek;
-using WpfBorder = System.Windows.Controls.Border;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 
 namespace MelroZo.WebFilter.Admin;
 
@@ -155,8 +122,8 @@ public partial class MainWindow : Window
                 _computers.Move(current, targetIndex);
         }
 
-        ((System.Windows.Data.CollectionView)ComputerIcons.Items).Refresh();
-        ((System.Windows.Data.CollectionView)ComputerList.Items).Refresh();
+        ComputerIcons.Items.Refresh();
+        ComputerList.Items.Refresh();
 
         if (_selectedComputerId is { } selectedId)
         {
@@ -321,13 +288,13 @@ public partial class MainWindow : Window
             MessageBoxResult.No);
         if (confirm != MessageBoxResult.Yes) return;
 
-        var confirm2 = WpfMessageBox.Show(
+        var lastConfirm = WpfMessageBox.Show(
             "Son onay: Sunucu şimdi kaldırılacak. Admin kapanacak.",
             "Son onay",
             MessageBoxButton.YesNo,
             MessageBoxImage.Stop,
             MessageBoxResult.No);
-        if (confirm2 != MessageBoxResult.Yes) return;
+        if (lastConfirm != MessageBoxResult.Yes) return;
 
         try
         {

@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfMessageBoxButton = System.Windows.MessageBoxButton;
 using WpfMessageBoxResult = System.Windows.MessageBoxResult;
-using WinFormsNotifyIcon = System.Windows.Forms.NotifyIcon;
 using MelroZo.WebFilter.Contracts;
 
 namespace MelroZo.WebFilter.Admin;
@@ -409,8 +408,8 @@ public partial class MainWindow : Window
             return;
 
         AgePcRow? row = null;
-        if (FindParentContextMenu(mi)?.PlacementTarget is FrameworkElement fe && fe.Tag is AgePcRow r1)
-            row = r1;
+        if (FindParentContextMenu(mi)?.PlacementTarget is FrameworkElement fe && fe.Tag is AgePcRow tagged)
+            row = tagged;
         if (row == null)
             return;
         await ApplyAgeFromPanelAsync(row, age);
