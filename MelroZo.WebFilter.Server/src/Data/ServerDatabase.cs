@@ -321,8 +321,7 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
         if (Get(conn, "settings", "migration_url_keyword_v2", "") != "1")
         {
             Upsert(conn, "settings", "migration_url_keyword_v2", "1");
-            var next = long.Parse(Get(conn, "settings", "policy_version", "1")) + 1;
-            Upsert(conn, "settings", "policy_version", next.ToString());
+            IncrementPolicyVersion(conn);
         }
 
         if (Get(conn, "settings", "migration_iplog_2y_v1", "") != "1")
@@ -352,8 +351,7 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
             Upsert(conn, "settings", "blocklist_social_version", "");
             Upsert(conn, "settings", "blocklist_social_count", "0");
             Upsert(conn, "settings", "blocklist_social_updated_utc", "");
-            var next = long.Parse(Get(conn, "settings", "policy_version", "1")) + 1;
-            Upsert(conn, "settings", "policy_version", next.ToString());
+            IncrementPolicyVersion(conn);
         }
 
         if (Get(conn, "settings", "migration_default_porn_kw_v1", "") != "1")
@@ -363,8 +361,7 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
             SeedDefaultKeyword(conn, "blocked_keywords", "porno", 2);
             SeedDefaultKeyword(conn, "title_keywords", "porn", 2);
             SeedDefaultKeyword(conn, "title_keywords", "porno", 2);
-            var next = long.Parse(Get(conn, "settings", "policy_version", "1")) + 1;
-            Upsert(conn, "settings", "policy_version", next.ToString());
+            IncrementPolicyVersion(conn);
         }
 
         if (Get(conn, "settings", "migration_default_porn_kw_v2", "") != "1")
@@ -374,8 +371,7 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
             SetDefaultKeywordWeight(conn, "blocked_keywords", "porno", 2);
             SetDefaultKeywordWeight(conn, "title_keywords", "porn", 2);
             SetDefaultKeywordWeight(conn, "title_keywords", "porno", 2);
-            var next = long.Parse(Get(conn, "settings", "policy_version", "1")) + 1;
-            Upsert(conn, "settings", "policy_version", next.ToString());
+            IncrementPolicyVersion(conn);
         }
 
         if (Get(conn, "settings", "migration_nic_speed_v1", "") != "1")
@@ -387,8 +383,7 @@ CREATE TABLE IF NOT EXISTS temperature_daily (
                 cmd.CommandText = "UPDATE computers SET packet_engine_enabled=0 WHERE COALESCE(removed,0)=0";
                 cmd.ExecuteNonQuery();
             }
-            var next = long.Parse(Get(conn, "settings", "policy_version", "1")) + 1;
-            Upsert(conn, "settings", "policy_version", next.ToString());
+            IncrementPolicyVersion(conn);
         }
 
         if (Get(conn, "settings", "migration_dedupe_computers_v1", "") != "1")
@@ -621,10 +616,15 @@ WHERE id=$id AND COALESCE(pending_command,'')!='uninstall'";
     {
         using var conn = Open();
         using var tx = conn.BeginTransaction();
-        var cur = long.Parse(Get(conn, "settings", "policy_version", "1"));
-        var next = cur + 1;
-        Upsert(conn, "settings", "policy_version", next.ToString());
+        var next = IncrementPolicyVersion(conn);
         tx.Commit();
+        return next;
+    }
+
+    private static long IncrementPolicyVersion(SqliteConnection conn)
+    {
+        var next = long.Parse(Get(conn, "settings", "policy_version", "1")) + 1;
+        Upsert(conn, "settings", "policy_version", next.ToString());
         return next;
     }
 
