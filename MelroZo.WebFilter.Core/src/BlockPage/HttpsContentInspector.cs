@@ -15,6 +15,7 @@ public static class HttpsContentInspector
     public const int MaxScanBytes = 64 * 1024;
     private static readonly SemaphoreSlim MitmGate = new(4, 4);
     private static readonly TimeSpan IdleCutoff = TimeSpan.FromMinutes(2);
+    private static readonly byte[] ConnectEstablished = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection Established\r\nProxy-Agent: MelroZo\r\n\r\n");
 
     public static async Task HandleConnectAsync(NetworkStream clientStream, string host, int port,
         Func<string, X509Certificate2> getLeafCert, BlockPageContext ctx, CancellationToken ct)
@@ -44,8 +45,7 @@ public static class HttpsContentInspector
                 return;
             }
 
-            byte[] connectOk = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection Established\r\nProxy-Agent: MelroZo\r\n\r\n");
-            await clientStream.WriteAsync(connectOk, ct).ConfigureAwait(false);
+            await clientStream.WriteAsync(ConnectEstablished, ct).ConfigureAwait(false);
 
             using var clientSsl = new SslStream(clientStream, leaveInnerStreamOpen: false);
             await AuthenticateAsServerAsync(clientSsl, host, getLeafCert, ct).ConfigureAwait(false);
@@ -113,8 +113,7 @@ public static class HttpsContentInspector
         CancellationToken ct,
         Action releaseGate)
     {
-        var connectOk = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection Established\r\nProxy-Agent: MelroZo\r\n\r\n");
-        await clientStream.WriteAsync(connectOk, ct).ConfigureAwait(false);
+        await clientStream.WriteAsync(ConnectEstablished, ct).ConfigureAwait(false);
 
         var clientSsl = new SslStream(clientStream, leaveInnerStreamOpen: false);
         try
@@ -379,8 +378,7 @@ public static class HttpsContentInspector
 
     private static async Task BlindTunnelAsync(NetworkStream clientStream, string host, int port, CancellationToken ct)
     {
-        var connectOk = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection Established\r\nProxy-Agent: MelroZo\r\n\r\n");
-        await clientStream.WriteAsync(connectOk, ct).ConfigureAwait(false);
+        await clientStream.WriteAsync(ConnectEstablished, ct).ConfigureAwait(false);
 
         using var remote = new TcpClient();
         using var connectCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -388,15 +386,7 @@ public static class HttpsContentInspector
         try { await remote.ConnectAsync(host, port, connectCts.Token).ConfigureAwait(false); }
         catch { return; }
         remote.NoDelay = true;
-        var remoteStream = remote.GetStream();
-
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        linked.CancelAfter(IdleCutoff);
-        var t1 = CopyAsync(clientStream, remoteStream, linked);
-        var t2 = CopyAsync(remoteStream, clientStream, linked);
-        await Task.WhenAny(t1, t2).ConfigureAwait(false);
-        linked.Cancel();
-        try { await Task.WhenAll(t1, t2).ConfigureAwait(false); } catch { }
+        await PumpBothAsync(clientStream, remote.GetStream(), ct).ConfigureAwait(false);
     }
 
     private static Task AuthenticateAsServerAsync(SslStream ssl, string host, Func<string, X509Certificate2> getLeafCert, CancellationToken ct)
@@ -543,7 +533,7 @@ public static class HttpsContentInspector
         return full;
     }
 
-    private static async Task PumpBothAsync(SslStream a, SslStream b, CancellationToken ct)
+    private static async Task PumpBothAsync(Stream a, Stream b, CancellationToken ct)
     {
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
         linked.CancelAfter(IdleCutoff);
