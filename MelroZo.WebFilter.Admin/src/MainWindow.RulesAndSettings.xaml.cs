@@ -136,59 +136,33 @@ public partial class MainWindow : Window
     private async void AddAllowed_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || string.IsNullOrWhiteSpace(AllowedInput.Text)) return;
-        try
+        await ChangeListAsync("Site eklenemedi", async () =>
         {
             await _api.AddSiteAsync(allowed: true, AllowedInput.Text);
             AllowedInput.Clear();
-            await SafeRefreshAsync();
-        }
-        catch (Exception ex)
-        {
-            WpfMessageBox.Show(ex.Message, "Site eklenemedi");
-        }
+        });
     }
 
     private async void RemoveAllowed_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || AllowedList.SelectedItem is not SiteDto site) return;
-        try
-        {
-            await _api.DeleteSiteAsync(allowed: true, site.Id);
-            await SafeRefreshAsync();
-        }
-        catch (Exception ex)
-        {
-            WpfMessageBox.Show(ex.Message, "Site silinemedi");
-        }
+        await ChangeListAsync("Site silinemedi", () => _api.DeleteSiteAsync(allowed: true, site.Id));
     }
 
     private async void AddBlocked_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || string.IsNullOrWhiteSpace(BlockedInput.Text)) return;
-        try
+        await ChangeListAsync("Site eklenemedi", async () =>
         {
             await _api.AddSiteAsync(allowed: false, BlockedInput.Text);
             BlockedInput.Clear();
-            await SafeRefreshAsync();
-        }
-        catch (Exception ex)
-        {
-            WpfMessageBox.Show(ex.Message, "Site eklenemedi");
-        }
+        });
     }
 
     private async void RemoveBlocked_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || BlockedList.SelectedItem is not SiteDto site) return;
-        try
-        {
-            await _api.DeleteSiteAsync(allowed: false, site.Id);
-            await SafeRefreshAsync();
-        }
-        catch (Exception ex)
-        {
-            WpfMessageBox.Show(ex.Message, "Site silinemedi");
-        }
+        await ChangeListAsync("Site silinemedi", () => _api.DeleteSiteAsync(allowed: false, site.Id));
     }
 
     private async void AddKeyword_Click(object sender, RoutedEventArgs e)
@@ -196,31 +170,18 @@ public partial class MainWindow : Window
         if (_api == null || string.IsNullOrWhiteSpace(KeywordInput.Text)) return;
         if (!int.TryParse(WeightInput.Text, out var w) || w < 1) w = 1;
         w = Math.Clamp(w, 1, 99);
-        try
+        await ChangeListAsync("Kelime eklenemedi", async () =>
         {
             await _api.AddKeywordAsync(KeywordInput.Text, w);
             KeywordInput.Clear();
             WeightInput.Text = "1";
-            await SafeRefreshAsync();
-        }
-        catch (Exception ex)
-        {
-            WpfMessageBox.Show(ex.Message, "Kelime eklenemedi");
-        }
+        });
     }
 
     private async void RemoveKeyword_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || KeywordList.SelectedItem is not KeywordAdminDto kw) return;
-        try
-        {
-            await _api.DeleteKeywordAsync(kw.Id);
-            await SafeRefreshAsync();
-        }
-        catch (Exception ex)
-        {
-            WpfMessageBox.Show(ex.Message, "Kelime silinemedi");
-        }
+        await ChangeListAsync("Kelime silinemedi", () => _api.DeleteKeywordAsync(kw.Id));
     }
 
     private async void AddTitleKeyword_Click(object sender, RoutedEventArgs e)
@@ -228,30 +189,31 @@ public partial class MainWindow : Window
         if (_api == null || string.IsNullOrWhiteSpace(TitleKeywordInput.Text)) return;
         if (!int.TryParse(TitleWeightInput.Text, out var tw) || tw < 1) tw = 1;
         tw = Math.Clamp(tw, 1, 99);
-        try
+        await ChangeListAsync("Kelime eklenemedi", async () =>
         {
             await _api.AddTitleKeywordAsync(TitleKeywordInput.Text, tw);
             TitleKeywordInput.Clear();
             TitleWeightInput.Text = "1";
-            await SafeRefreshAsync();
-        }
-        catch (Exception ex)
-        {
-            WpfMessageBox.Show(ex.Message, "Kelime eklenemedi");
-        }
+        });
     }
 
     private async void RemoveTitleKeyword_Click(object sender, RoutedEventArgs e)
     {
         if (_api == null || TitleKeywordList.SelectedItem is not KeywordAdminDto kw) return;
+        await ChangeListAsync("Kelime silinemedi", () => _api.DeleteTitleKeywordAsync(kw.Id));
+    }
+
+    /// <summary>Site/kelime listesi değişikliği: başarılıysa ekran yenilenir, hata başlığıyla gösterilir.</summary>
+    private async Task ChangeListAsync(string failTitle, Func<Task> change)
+    {
         try
         {
-            await _api.DeleteTitleKeywordAsync(kw.Id);
+            await change();
             await SafeRefreshAsync();
         }
         catch (Exception ex)
         {
-            WpfMessageBox.Show(ex.Message, "Kelime silinemedi");
+            WpfMessageBox.Show(ex.Message, failTitle);
         }
     }
 
